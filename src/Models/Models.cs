@@ -134,3 +134,94 @@ public class WorldStatus
     public string Difficulty { get; set; } = "";
     public int? Day { get; set; }
 }
+
+/// <summary>服务端清单里的一个整合包。</summary>
+public class ModpackInfo
+{
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string Version { get; set; } = "";
+    public string McVersion { get; set; } = "";
+    public string Loader { get; set; } = "";
+    public string LoaderVersion { get; set; } = "";
+    public string? DownloadUrl { get; set; }
+    /// <summary>
+    /// SHA1 of the whole pack file; required for plain zips, optional for an .mrpack whose index
+    /// carries per-file hashes.
+    /// </summary>
+    public string? Sha1 { get; set; }
+    public long SizeBytes { get; set; }
+    public string ReleaseNotes { get; set; } = "";
+    public bool Recommended { get; set; }
+}
+
+/// <summary>已安装整合包的 instance.json 记录。</summary>
+public class InstalledInstance
+{
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string McVersion { get; set; } = "";
+    public string Loader { get; set; } = "";
+    public string LoaderVersion { get; set; } = "";
+    public string Version { get; set; } = "";
+    /// <summary>
+    /// The launchable version id (vanilla or loader profile); blank until the game is assembled.
+    /// </summary>
+    public string VersionId { get; set; } = "";
+    /// <summary>"mrpack" or "zip".</summary>
+    public string Format { get; set; } = "";
+    public string InstalledAt { get; set; } = "";
+}
+
+/// <summary>服务器公告；Level 为 info / warning / urgent。</summary>
+public class AnnouncementInfo
+{
+    public bool Enabled { get; set; }
+    public string Title { get; set; } = "";
+    public string Level { get; set; } = "info";
+    public string Body { get; set; } = "";
+    public string LinkText { get; set; } = "";
+    public string LinkUrl { get; set; } = "";
+    public string UpdatedAt { get; set; } = "";
+}
+
+/// <summary>一条封禁记录，字段与服务端封禁名单一致。</summary>
+public class BanEntryInfo
+{
+    public string Name { get; set; } = "";
+    public string Reason { get; set; } = "";
+    public string Source { get; set; } = "";
+    public string Created { get; set; } = "";
+    /// <summary>
+    /// Null or blank when the ban has no end date.
+    /// </summary>
+    public string? Expires { get; set; }
+    public bool Permanent { get; set; }
+    /// <summary>
+    /// Read-side name for Permanent, used by the ban notice.
+    /// </summary>
+    public bool IsPermanent => Permanent;
+}
+
+/// <summary>启动器自身的更新信息。</summary>
+public class UpdateInfo
+{
+    public string LatestVersion { get; set; } = "";
+    public string DownloadUrl { get; set; } = "";
+    public string ReleaseNotes { get; set; } = "";
+    public bool ForceUpdate { get; set; }
+    /// <summary>Hex SHA-256 of the exe.</summary>
+    public string Sha256 { get; set; } = "";
+    /// <summary>Base64 RSA signature over version, url and hash.</summary>
+    public string Signature { get; set; } = "";
+}
+
+/// <summary>更新日志里的一个版本。</summary>
+public class ChangelogRelease
+{
+    public string Version { get; set; } = "";
+    public string Date { get; set; } = "";
+    public bool Current { get; set; }
+    public string? Label { get; set; }
+    public List<ChangelogItem>? Items { get; set; }
+}

@@ -102,6 +102,20 @@ public sealed record RustDownloadReport(int Downloaded, int Skipped, long Bytes,
     public bool IsClean => Failures.Count == 0;
 }
 
+/// <summary>One file of a native download plan: where it comes from, where it goes and its SHA1.</summary>
+public sealed record RustPlanFile(string Url, string Path, string Sha1, long Size, string Label);
+
+/// <summary>A finished file reported by the native downloader; Bytes is what it transferred.</summary>
+public sealed record RustDownloadProgress(string Label, string Path, long Bytes, long Size);
+
+/// <summary>A call into bravelio_core that returned no result or an explicit failure.</summary>
+public sealed class RustCoreException : Exception
+{
+    public RustCoreException(string message) : base(message)
+    {
+    }
+}
+
 public static class RustCore
 {
     private const string Dll = "bravelio_core";

@@ -983,3 +983,25 @@ public class GameLauncher
         throw new InvalidOperationException($"该版本需要 Java {required} 及以上，本机 Java 版本过低，请安装后再启动");
     }
 }
+
+/// <summary>一次游戏启动的参数。</summary>
+public class LaunchOptions
+{
+    public string VersionId { get; set; } = "";
+    public string PlayerName { get; set; } = "";
+    public string Uuid { get; set; } = "";
+    public string? AccessToken { get; set; }
+    public string ClientId { get; set; } = "";
+    public string Xuid { get; set; } = "";
+    public string UserType { get; set; } = "";
+    public string GameDir { get; set; } = "";
+    public int MemoryMb { get; set; } = 2048;
+    public int Width { get; set; } = 1280;
+    public int Height { get; set; } = 720;
+    public bool Fullscreen { get; set; }
+    public string JvmArgs { get; set; } = "";
+    public string? JavaPath { get; set; }
+    public int JavaMajor { get; set; }
+    public string ServerAddress { get; set; } = "";
+    public bool AutoConnect { get; set; }
+}

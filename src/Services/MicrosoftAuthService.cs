@@ -130,6 +130,68 @@ public static class MicrosoftAuthService
     }
 
     /// <summary>
+    /// 按设备码轮询令牌端点，直到用户在微软页面完成登录，再走 Xbox → XSTS → Minecraft 链路。
+    /// status 可能在非 UI 线程上被调用。
+    /// </summary>
+    public static async Task<AuthSession> WaitForLoginAsync(DeviceCodePrompt prompt, Action<string> status, CancellationToken ct)
+    {
+        int interval = Math.Max(1, prompt.Interval);
+        DateTime deadline = DateTime.UtcNow.AddSeconds(prompt.ExpiresIn);
+        while (true)
+        {
+            await Task.Delay(TimeSpan.FromSeconds(interval), ct);
+            if (DateTime.UtcNow >= deadline)
+            {
+                throw new AuthException("登录代码已过期，请重新获取代码");
+            }
+            JsonNode root;
+            try
+            {
+                root = await RequestTokenAsync(new Dictionary<string, string>
+                {
+                    ["client_id"] = ClientId,
+                    ["grant_type"] = "urn:ietf:params:oauth:grant-type:device_code",
+                    ["device_code"] = prompt.DeviceCode,
+                }, ct);
+            }
+            catch (TokenError te) when (te.Code == "authorization_pending")
+            {
+                continue;
+            }
+            catch (TokenError te) when (te.Code == "slow_down")
+            {
+                // The service asks for a longer gap; RFC 8628 adds five seconds each time.
+                interval += 5;
+                continue;
+            }
+            catch (TokenError te)
+            {
+                Log($"device code poll error {te.Code}");
+                throw new AuthException(te.Code switch
+                {
+                    "expired_token" => "登录代码已过期，请重新获取代码",
+                    "authorization_declined" or "access_denied" => "你在微软页面拒绝了授权，登录已取消",
+                    _ => "微软登录失败，请重新获取代码后再试",
+                });
+            }
+            catch (Exception ex) when (IsTransient(ex) && !ct.IsCancellationRequested)
+            {
+                // A network blip while the user is still typing the code keeps the wait going.
+                status?.Invoke("网络不稳定，正在重试…");
+                continue;
+            }
+
+            string msAccess = Str(root["access_token"]);
+            if (string.IsNullOrWhiteSpace(msAccess))
+            {
+                throw new AuthException("微软没有返回访问令牌，请重新登录");
+            }
+            status?.Invoke("已授权，正在验证 Xbox 与 Minecraft 账户…");
+            return await CompleteMsaWithRetryAsync(msAccess, Str(root["refresh_token"]), status, ct);
+        }
+    }
+
+    /// <summary>
     /// Xbox 链路的传输阶段偶发失败（服务抖动、本机 TLS 握手失败等）时重试；
     /// 拿到结构化响应（无效令牌 / TokenError / 链路错误）的不重试。
     /// </summary>
@@ -307,12 +369,12 @@ public static class MicrosoftAuthService
     {
         if (raw.StartsWith("BRAVELIO0:", StringComparison.Ordinal))
         {
-            return Encoding.UTF8.GetString(Convert.FromBase64String(raw[5..]));
+            return Encoding.UTF8.GetString(Convert.FromBase64String(raw[10..]));
         }
         if (raw.StartsWith("BRAVELIO1:", StringComparison.Ordinal))
         {
             byte[] plain = System.Security.Cryptography.ProtectedData.Unprotect(
-                Convert.FromBase64String(raw[5..]), null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
+                Convert.FromBase64String(raw[10..]), null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
             return Encoding.UTF8.GetString(plain);
         }
         return raw;
