@@ -1,0 +1,84 @@
+using GarvoLor.Models;
+using GarvoLor.Services;
+using StandIns;
+
+namespace GarvoLor.Tests;
+
+/// <summary>The backend's jobs: config, server status, ban check and player stats.</summary>
+public class BackendTests
+{
+    private readonly Backend _backend = Backend.Serve();
+    private readonly ApiClient _api = new(ApiClient.DefaultBaseUrl);
+
+    [Fact]
+    public async Task Config_DropsUnsafePackIds_AndPreloadServesCacheWhenBackendFails()
+    {
+        _backend.Config = new LauncherConfig
+        {
+            ServerName = "星野",
+            Modpacks = new ModpackManifest { List = [new ModpackInfo { Id = "main" }, new ModpackInfo { Id = "../escape" }] },
+        };
+
+        var cfg = await _api.GetConfigAsync();
+        Assert.Equal("星野", cfg.ServerName);
+        Assert.Equal(["main"], cfg.Modpacks.List.Select(p => p.Id));
+        Assert.NotNull(cfg.Announcement);
+
+        await LaunchPreload.RefreshConfigAsync(_api);
+        _backend.Failing = true;
+        await Assert.ThrowsAnyAsync<HttpRequestException>(_api.GetConfigAsync);
+        Assert.Equal("星野", (await LaunchPreload.RefreshConfigAsync(_api)).ServerName);
+    }
+
+    [Fact]
+    public async Task Status_CountsPlayersPerWorld()
+    {
+        _backend.Worlds.Add(new Backend.World { Name = "world", Ticks = 3 * 24000 + 6000 });
+        _backend.Worlds.Add(new Backend.World { Name = "world_nether", Environment = "nether" });
+        _backend.Players.Add(new Backend.Player { Name = "Alice", World = "world", PlaytimeSeconds = 100 });
+        _backend.Players.Add(new Backend.Player { Name = "Bob", World = "world_nether", PlaytimeSeconds = 50 });
+        _backend.Players.Add(new Backend.Player { Name = "Carol", PlaytimeSeconds = 25 });
+
+        var status = await _api.GetStatusAsync();
+
+        Assert.True(status.Online);
+        Assert.Equal(2, status.PlayersOnline);
+        Assert.Equal(175, status.PlaytimeTotalSeconds);
+        var world = status.Worlds.Single(w => w.Name == "world");
+        Assert.Equal((1, 3, "12:00"), (world.Players, world.Day, world.Time));
+        Assert.Equal(1, status.Worlds.Single(w => w.Name == "world_nether").Players);
+    }
+
+    [Fact]
+    public async Task BanStatus_ActiveBanOnly()
+    {
+        _backend.Bans.Add(new Backend.Ban { Name = "Griefer", Reason = "破坏" });
+        _backend.Bans.Add(new Backend.Ban { Name = "Reformed", Expires = DateTimeOffset.UtcNow.AddDays(-1) });
+        _backend.Bans.Add(new Backend.Ban { Uuid = "abc123", Reason = "改名逃避" });
+
+        var banned = await _api.GetBanStatusAsync("Griefer", "");
+        Assert.True(banned!.Banned);
+        Assert.Equal("破坏", banned.Ban!.Reason);
+        Assert.True(banned.Ban.IsPermanent);
+
+        Assert.True((await _api.GetBanStatusAsync("NewName", "abc123"))!.Banned);
+        Assert.False((await _api.GetBanStatusAsync("Reformed", "r1"))!.Banned);
+        var clean = await _api.GetBanStatusAsync("Alice", "a1");
+        Assert.False(clean!.Banned);
+        Assert.Null(clean.Ban);
+    }
+
+    [Fact]
+    public async Task PlayerStats_FoundAndNotFound()
+    {
+        var first = new DateTime(2025, 3, 1, 8, 0, 0, DateTimeKind.Utc);
+        _backend.Players.Add(new Backend.Player { Name = "Alice", PlaytimeSeconds = 7200, TodaySeconds = 600, WeekSeconds = 3600, FirstPlayed = first });
+
+        var stats = await _api.GetPlayerStatsAsync("Alice");
+        Assert.True(stats.Found);
+        Assert.Equal((7200L, 600L, 3600L), (stats.PlaytimeSeconds, stats.TodaySeconds, stats.WeekSeconds));
+        Assert.Equal(first, stats.FirstPlayed!.Value.ToUniversalTime());
+
+        Assert.False((await _api.GetPlayerStatsAsync("Nobody")).Found);
+    }
+}
