@@ -11,8 +11,8 @@ namespace GarvoLor.Services;
 /// </summary>
 public static class UpdateService
 {
-    /// <summary>正在运行的启动器版本（与 App.AppVersion 一致）。</summary>
-    public const string CurrentVersion = "1.4.0";
+    /// <summary>正在运行的启动器版本，即 App.AppVersion。</summary>
+    public static string CurrentVersion => App.AppVersion;
 
     /// <summary>单文件自包含 WPF exe 远不止 1MB，这个下限用来挡掉错误页或半截响应。</summary>
     private const long MinExeBytes = 1024 * 1024;

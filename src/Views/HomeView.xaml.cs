@@ -286,4 +286,12 @@ public partial class HomeView : UserControl
         catch { NotifyCenter.Show($"复制失败，请手动填写 {_serverAddress}"); }
     }
 
+    /// <summary>The element itself or its nearest visual ancestor of type T.</summary>
+    private static T? FindAncestor<T>(DependencyObject d) where T : DependencyObject
+    {
+        for (DependencyObject? current = d; current is not null; current = VisualTreeHelper.GetParent(current))
+            if (current is T match) return match;
+        return null;
+    }
+
 }
