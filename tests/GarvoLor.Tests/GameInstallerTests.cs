@@ -91,19 +91,23 @@ public class GameInstallerTests
         Assert.Equal("0.16.9", await _installer.GetLatestFabricLoaderAsync("1.21.4"));
         Assert.Equal("", await _installer.GetLatestFabricLoaderAsync("1.19.4"));
 
+        // Another test may have installed this loader already.
+        const string loaderJar = "net/fabricmc/fabric-loader/0.16.9/fabric-loader-0.16.9.jar";
+        var loaderFile = Path.Combine(DataPaths.Libraries, loaderJar);
+        if (File.Exists(loaderFile))
+            File.Delete(loaderFile);
         var id = await _installer.EnsureVersionAsync("1.21.4", "fabric", "", Quiet, default);
 
         Assert.Equal("fabric-loader-0.16.9-1.21.4", id);
         var profile = JsonNode.Parse(File.ReadAllText(Path.Combine(DataPaths.Versions, id, id + ".json")))!;
         Assert.Equal("1.21.4", profile["inheritsFrom"]!.ToString());
         // The mirror has no Fabric jars, so they come from the profile's own Maven.
-        const string loaderJar = "net/fabricmc/fabric-loader/0.16.9/fabric-loader-0.16.9.jar";
         Assert.Contains($"{MinecraftHosts.Mirror}/maven/{loaderJar}", _mc.Requests);
         Assert.Contains(FabricHosts.Maven + loaderJar, _fabric.Requests);
-        Assert.True(File.Exists(Path.Combine(DataPaths.Libraries, loaderJar)));
+        Assert.True(File.Exists(loaderFile));
         var plan = GameLauncher.GetPlan(id);
         Assert.Equal("net.fabricmc.loader.impl.launch.knot.KnotClient", plan.MainClass);
-        Assert.Contains(Path.Combine(DataPaths.Libraries, loaderJar), plan.Classpath.Split(';'));
+        Assert.Contains(loaderFile, plan.Classpath.Split(';'));
         Assert.Equal(Path.Combine(DataPaths.Versions, "1.21.4", "1.21.4.jar"), plan.ClientJar);
 
         // With no stable loader listed, the newest one is taken.
