@@ -6,7 +6,6 @@
 // (the mirror's /maven/ holds Mojang's libraries only).
 using System.Collections.Concurrent;
 using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
 
@@ -82,7 +81,7 @@ public sealed class MinecraftHosts
             foreach (var url in urls)
                 files[url] = body;
         }
-        JsonObject Download(byte[] body, string url) => new() { ["sha1"] = Sha1(body), ["size"] = body.Length, ["url"] = url };
+        JsonObject Download(byte[] body, string url) => new() { ["sha1"] = Packs.Sha1(body), ["size"] = body.Length, ["url"] = url };
 
         var manifest = new JsonArray();
         foreach (var (id, type) in Versions)
@@ -91,18 +90,18 @@ public sealed class MinecraftHosts
             foreach (var name in new[] { "minecraft/lang/en_us.json", "icons/icon_16x16.png" })
             {
                 var bytes = Encoding.UTF8.GetBytes($"{name} of {id}");
-                var hash = Sha1(bytes);
+                var hash = Packs.Sha1(bytes);
                 objects[name] = new JsonObject { ["hash"] = hash, ["size"] = bytes.Length };
                 Put(bytes, $"{Mirror}/assets/{hash}", $"{Resources}/{hash[..2]}/{hash}");
             }
             var index = Utf8(new JsonObject { ["objects"] = objects });
-            var indexUrl = $"{Meta}/v1/packages/{Sha1(index)}/{id}.json";
+            var indexUrl = $"{Meta}/v1/packages/{Packs.Sha1(index)}/{id}.json";
             Put(index, $"{Mirror}/assets/{id}", indexUrl);
             var assetIndex = Download(index, indexUrl);
             assetIndex["id"] = id;
 
             var client = Jar("net/minecraft/client/main/Main.class", "client " + id);
-            var clientUrl = $"{Data}/v1/objects/{Sha1(client)}/client.jar";
+            var clientUrl = $"{Data}/v1/objects/{Packs.Sha1(client)}/client.jar";
             Put(client, $"{Mirror}/version/{id}/client", clientUrl);
 
             var libraries = new JsonArray();
@@ -145,7 +144,7 @@ public sealed class MinecraftHosts
                         "-cp", "${classpath}"),
                 },
             });
-            var versionUrl = $"{Meta}/v1/packages/{Sha1(version)}/{id}.json";
+            var versionUrl = $"{Meta}/v1/packages/{Packs.Sha1(version)}/{id}.json";
             Put(version, $"{Mirror}/version/{id}/json", versionUrl);
             manifest.Add(new JsonObject { ["id"] = id, ["type"] = type, ["url"] = versionUrl });
         }
@@ -170,5 +169,4 @@ public sealed class MinecraftHosts
 
     private static byte[] Utf8(JsonNode node) => Encoding.UTF8.GetBytes(node.ToJsonString());
 
-    private static string Sha1(byte[] bytes) => Convert.ToHexString(SHA1.HashData(bytes)).ToLowerInvariant();
 }

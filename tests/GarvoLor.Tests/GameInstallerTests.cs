@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using GarvoLor.Services;
 using StandIns;
@@ -144,6 +143,6 @@ public class GameInstallerTests
     {
         var bytes = File.ReadAllBytes(path);
         Assert.Equal((sha1 ?? download["sha1"]!.ToString(), download["size"]!.GetValue<long>()),
-            (Convert.ToHexString(SHA1.HashData(bytes)).ToLowerInvariant(), (long)bytes.Length));
+            (Packs.Sha1(bytes), (long)bytes.Length));
     }
 }
