@@ -94,6 +94,10 @@ public partial class MainWindow : Window
         _settings = SettingsStore.Load();
         ApplySettings();
         _agreed |= IsAutomationMode() || _settings.AgreementAccepted;
+        // Until the requests end, the pages hold the saved settings rather than their own defaults,
+        // which a quick launch would save over settings.json.
+        _config = LaunchPreload.PeekConfig() ?? new LauncherConfig();
+        BindAll();
         var config = LoadConfigAsync();
         var status = LoadStatusAsync();
         _config = await config;
@@ -108,8 +112,8 @@ public partial class MainWindow : Window
     {
         try
         {
-            // Offline, this hands out the cached copy; it throws only when there has never been one.
-            return await LaunchPreload.ConfigAsync(_api);
+            // Offline, this hands out the disk copy; it throws only when there has never been one.
+            return await LaunchPreload.RefreshConfigAsync(_api);
         }
         catch
         {
@@ -200,7 +204,7 @@ public partial class MainWindow : Window
     {
         // The same source as HomeView's announcement bar.
         var ann = _status.AnnouncementInfo ?? (_config.Announcement.Enabled ? _config.Announcement : null);
-        if (ann is null || !ann.Enabled)
+        if (ann is null || !ann.Enabled || string.IsNullOrWhiteSpace(ann.Body))
         {
             return;
         }

@@ -154,7 +154,7 @@ public static class LaunchCoordinator
             }
             else
             {
-                address = "frp-oak.com:26122";  // 测速失败按可用性首位（樱花穿透）回退
+                address = EndpointSelector.Ipv4Address;  // 测速失败按可用性首位（樱花穿透）回退
                 Mark("route:fallback");
             }
         }

@@ -109,6 +109,7 @@ public partial class ProfileView : UserControl
         LoginButton.Content = signedIn ? "切换账号" : "登录 Microsoft";
         LoginButton.Style = (Style)FindResource(signedIn ? "BtnPlain" : "BtnGhost");
         LoginButton.Foreground = (Brush)FindResource(signedIn ? "Text3" : "Primary");
+        LogoutButton.Visibility = signedIn ? Visibility.Visible : Visibility.Collapsed;
         if (!signedIn)
         {
             _statsGeneration++;
@@ -584,6 +585,18 @@ public partial class ProfileView : UserControl
         // new account.
         MicrosoftAuthService.Save(auth);
         NotifyCenter.Show($"已登录 Microsoft 账户：{auth.Name}");
+        AuthChanged?.Invoke();
+    }
+
+    private void Logout_Click(object sender, RoutedEventArgs e)
+    {
+        MicrosoftAuthService.Clear();
+        var cfg = SettingsStore.Load();
+        cfg.AccountName = "";
+        cfg.AccountUuid = "";
+        cfg.AccountXuid = "0";
+        SettingsStore.Save(cfg);
+        NotifyCenter.Show("已退出 Microsoft 账户");
         AuthChanged?.Invoke();
     }
 }

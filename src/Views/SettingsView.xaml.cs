@@ -206,7 +206,7 @@ public partial class SettingsView : UserControl
         }).ThenByDescending(rt => JavaScanner.MajorFromVersion(rt.Version)).ToList())
         {
             var label = string.IsNullOrWhiteSpace(rt.Version) ? rt.Path : $"Java {rt.Version} · 自动检测";
-            var item = new ComboBoxItem { Content = label, Tag = rt.Path };
+            var item = new ComboBoxItem { Content = label, Tag = Path.Combine(rt.Path, "bin", "java.exe") };
             JavaCombo.Items.Add(item);
         }
         // This entry is always last and its empty Tag marks it as the manual-path choice.
