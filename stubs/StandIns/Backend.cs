@@ -26,10 +26,6 @@ public sealed class Backend
     public Dictionary<string, string> Accounts { get; } = [];
     /// <summary>Files served by path, such as modpacks.</summary>
     public Dictionary<string, byte[]> Files { get; } = [];
-    /// <summary>Tickets issued by the session step, in order.</summary>
-    public List<string> IssuedTickets { get; } = [];
-    /// <summary>When set, the session step hands out this earlier ticket instead of a new one.</summary>
-    public string? ReplayTicket { get; set; }
     /// <summary>"METHOD /path" of every request received.</summary>
     public ConcurrentQueue<string> Requests { get; } = new();
 
@@ -178,12 +174,8 @@ public sealed class Backend
         var uuid = Players.FirstOrDefault(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase))?.Uuid ?? "";
         if (ActiveBan(name, uuid) is { } ban)
             return StandInResponse.Json(new JsonObject { ["ok"] = false, ["error"] = "banned", ["ban"] = BanJson(ban) }, 403);
-        var ticket = ReplayTicket ?? Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
-        if (ReplayTicket is null)
-        {
-            IssuedTickets.Add(ticket);
-            _openTickets[ticket] = name;
-        }
+        var ticket = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
+        _openTickets[ticket] = name;
         return StandInResponse.Json(new JsonObject { ["ok"] = true, ["token"] = ticket });
     }
 

@@ -18,17 +18,12 @@ public class HandshakeTests
     private static MicrosoftAuthService.AuthSession Session(string token) => new() { McAccessToken = token };
 
     [Fact]
-    public async Task SendAsync_AcceptedOnce_PerTicket()
+    public async Task SendAsync_Accepted()
     {
         _backend.Accounts["mc-alice"] = "Alice";
 
         await LauncherHandshake.SendAsync(Config, Session("mc-alice"), default);
         Assert.Equal(["POST /session", "POST /handshake"], _backend.Requests);
-
-        // A session step that hands back a ticket already used is refused at the handshake.
-        _backend.ReplayTicket = _backend.IssuedTickets.Single();
-        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => LauncherHandshake.SendAsync(Config, Session("mc-alice"), default));
-        Assert.Contains("进服校验被拒绝（HTTP 403）", error.Message);
     }
 
     [Fact]

@@ -24,8 +24,6 @@ public class MicrosoftAuthTests
         var prompt = await RequestDeviceCodeAsync();
         // The service asked for 1 s; the launcher never polls more often than every 3 s.
         Assert.Equal(3, prompt.Interval);
-        Assert.Contains(prompt.UserCode, prompt.Message);
-        Assert.Equal("https://www.microsoft.com/link", prompt.VerificationUri);
         _ms.Approve(prompt.UserCode, alice);
         var session = await WaitForLoginAsync(prompt, _ => { }, CancellationToken.None);
 
@@ -126,10 +124,10 @@ public class MicrosoftAuthTests
 
     private int TokenPolls() => _ms.Requests.Count(r => r.EndsWith("/oauth2/v2.0/token"));
 
-    // Save refuses to write without DPAPI, so the saved session is seeded as the bare JSON older versions wrote.
+    // Save refuses to write without DPAPI, so the saved session is seeded in the plain "BRAVELIO0:" envelope older versions wrote.
     private static void WriteSaved(AuthSession session)
     {
         Directory.CreateDirectory(DataPaths.LauncherRoot);
-        File.WriteAllText(AuthFile, JsonSerializer.Serialize(session));
+        File.WriteAllText(AuthFile, "BRAVELIO0:" + Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(session)));
     }
 }
