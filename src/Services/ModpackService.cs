@@ -469,7 +469,7 @@ public class ModpackService
         return Convert.ToHexString(bytes).ToLowerInvariant();
     }
 
-    private static void TryDelete(string path)
+    internal static void TryDelete(string path)
     {
         try { if (File.Exists(path)) File.Delete(path); } catch { /* 非关键 */ }
     }

@@ -65,7 +65,8 @@ internal static class MrpackInstaller
             var size = file["fileSize"]?.GetValue<long>() ?? -1;
             var baseDone = doneBytes;
             var percent = 45 + (totalBytes > 0 ? baseDone * 45.0 / totalBytes : i * 45.0 / files.Count);
-            progress.Report(new ModpackProgress(InstallStage.Download, percent, $"下载整合包文件 {i + 1}/{files.Count} · {Path.GetFileName(dest)}", baseDone, totalBytes));
+            var label = $"下载整合包文件 {i + 1}/{files.Count} · {Path.GetFileName(dest)}";
+            progress.Report(new ModpackProgress(InstallStage.Download, percent, label, baseDone, totalBytes));
 
             Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
             var part = dest + ".part";
@@ -77,7 +78,7 @@ internal static class MrpackInstaller
                 try
                 {
                     await api.DownloadFileAsync(url, part, new Progress<(long Done, long Total)>(p =>
-                        progress.Report(new ModpackProgress(InstallStage.Download, percent, $"下载整合包文件 {i + 1}/{files.Count} · {Path.GetFileName(dest)}", baseDone + p.Done, totalBytes))),
+                        progress.Report(new ModpackProgress(InstallStage.Download, percent, label, baseDone + p.Done, totalBytes))),
                         ct, size, 128);
                     downloaded = true;
                     break;
@@ -93,13 +94,13 @@ internal static class MrpackInstaller
             }
             if (!downloaded)
             {
-                TryDelete(part);
+                ModpackService.TryDelete(part);
                 throw new InvalidOperationException($"整合包文件 {relative} 下载失败：{string.Join("；", errors)}");
             }
             // A file that fails its size or hash aborts the whole install; nothing of it is kept.
             if (!await MatchesAsync(part, size, file["hashes"]?["sha1"]?.ToString(), file["hashes"]?["sha512"]?.ToString(), ct))
             {
-                TryDelete(part);
+                ModpackService.TryDelete(part);
                 throw new InvalidOperationException($"整合包文件 {relative} 校验未通过（大小、SHA1 或 SHA512 不符），已中止安装");
             }
             File.Move(part, dest, overwrite: true);
@@ -164,10 +165,5 @@ internal static class MrpackInstaller
         // The index must carry both hashes; a missing one counts as a mismatch.
         return string.Equals(actual1, sha1, StringComparison.OrdinalIgnoreCase)
                && string.Equals(actual512, sha512, StringComparison.OrdinalIgnoreCase);
-    }
-
-    private static void TryDelete(string path)
-    {
-        try { if (File.Exists(path)) File.Delete(path); } catch { }
     }
 }
