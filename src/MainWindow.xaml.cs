@@ -203,7 +203,8 @@ public partial class MainWindow : Window
     private void ShowAnnouncement()
     {
         // The same source as HomeView's announcement bar.
-        var ann = _status.AnnouncementInfo ?? (_config.Announcement.Enabled ? _config.Announcement : null);
+        var ann = _status.AnnouncementInfo is { Enabled: true } info && !string.IsNullOrWhiteSpace(info.Body)
+            ? info : _config.Announcement;
         if (ann is null || !ann.Enabled || string.IsNullOrWhiteSpace(ann.Body))
         {
             return;

@@ -53,7 +53,7 @@ namespace GarvoLor.Services
         /// Shares the first probe among concurrent callers while nothing is cached yet;
         /// RefreshAsync clears it when it finishes.
         /// </summary>
-        private static Task<Choice>? _inflight;
+        private static Task<Choice?>? _inflight;
         private static bool _periodicStarted;
         private static readonly string CacheFile =
             System.IO.Path.Combine(DataPaths.Config, "endpoint-cache.json");
@@ -112,10 +112,10 @@ namespace GarvoLor.Services
         ///   <item>cached but stale → returned immediately AND a background
         ///   refresh is kicked off;</item>
         ///   <item>nothing cached anywhere → one probe shared by concurrent
-        ///   callers, then cached.</item>
+        ///   callers, then cached; null when neither endpoint answers.</item>
         /// </list>
         /// </summary>
-        public static Task<Choice> GetAsync()
+        public static Task<Choice?> GetAsync()
         {
             lock (CacheSync)
             {
@@ -127,7 +127,7 @@ namespace GarvoLor.Services
                     {
                         _ = RefreshAsync(); // fire-and-forget; TTL bookkeeping inside
                     }
-                    return Task.FromResult(_cached);
+                    return Task.FromResult<Choice?>(_cached);
                 }
                 // The assignment happens under the lock, so only the first caller starts a probe,
                 // and later callers await the same task.
@@ -163,7 +163,7 @@ namespace GarvoLor.Services
 
         // Probes, updates the in-memory cache and, when the chosen address
         // changed, the on-disk snapshot.
-        private static async Task<Choice> RefreshAsync()
+        private static async Task<Choice?> RefreshAsync()
         {
             try
             {
@@ -196,8 +196,9 @@ namespace GarvoLor.Services
                         catch { /* disk snapshot best-effort */ }
                     }
                 }
-                // With no probe result, the previous cached choice is returned unchanged.
-                return picked ?? _cached!;
+                // With no probe result, the previous cached choice is returned unchanged, or null
+                // when nothing was ever cached.
+                return picked ?? _cached;
             }
             finally
             {

@@ -281,13 +281,15 @@ public class GameInstaller
 
         // 先建清单（收集目标哈希 + 大小），便于并发下载和准确的字节进度
         var targets = new List<(string hash, long size)>();
+        // Several names may share one object; it is listed once so no two tasks write the same file.
+        var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         long totalBytes = 0;
         foreach (var kv in objects)
         {
             if (kv.Value is not JsonObject o) continue;
             var hash = o["hash"]?.ToString();
             var size = o["size"]?.GetValue<long>() ?? 0;
-            if (!IsSha1Hex(hash)) continue;
+            if (!IsSha1Hex(hash) || !seen.Add(hash!)) continue;
             targets.Add((hash!, Math.Max(0, size)));
             totalBytes += Math.Max(0, size);
         }

@@ -213,10 +213,14 @@ public class GameLauncher
         return p;
     }
 
+    private static readonly object LogLock = new();
+
     private static void AppendLog(string path, string? line)
     {
         if (string.IsNullOrEmpty(line)) return;
-        try { File.AppendAllText(path, line + Environment.NewLine, Encoding.UTF8); } catch { }
+        // Output and error lines arrive on two threads; one append at a time keeps both.
+        lock (LogLock)
+            try { File.AppendAllText(path, line + Environment.NewLine, Encoding.UTF8); } catch { }
     }
 
     // ---------- 版本链 / 参数 / 依赖（均带缓存） ----------

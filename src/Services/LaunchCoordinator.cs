@@ -270,9 +270,10 @@ public static class LaunchCoordinator
             if (jw.ShowDialog() != true) return false;
             javaExe = jw.JavaExe;
         }
+        // A known JavaMajor is kept only for the same path; ResolveJavaAsync sets it for a saved
+        // path that meets the requirement, and another Java is probed again.
+        if (!string.Equals(settings.JavaPath, javaExe, StringComparison.OrdinalIgnoreCase)) settings.JavaMajor = 0;
         settings.JavaPath = javaExe;
-        // An already known JavaMajor is kept; ResolveJavaAsync sets it only for a saved path that
-        // meets the requirement.
         try { settings.JavaMajor = settings.JavaMajor > 0 ? settings.JavaMajor : JavaScanner.MajorVersion(javaExe); } catch { }
 
         Mark("java");

@@ -263,9 +263,10 @@ public static class MicrosoftAuthService
             session.SkinUrl ??= "";
             session.Capes ??= new List<CapeInfo>();
             // xuid 在 Minecraft 访问令牌（JWT）的载荷里，这样老存档也能离线补出来
-            if (string.IsNullOrWhiteSpace(session.Xuid))
+            // A save without the field holds the default "0", which is recovered the same way.
+            if (string.IsNullOrWhiteSpace(session.Xuid) || session.Xuid == "0")
             {
-                session.Xuid = ReadXuidFromJwt(session.McAccessToken);
+                session.Xuid = ReadXuidFromJwt(session.McAccessToken) is { Length: > 0 } xuid ? xuid : "0";
             }
             return session;
         }

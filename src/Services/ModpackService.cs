@@ -56,8 +56,8 @@ public class ModpackService
         var inst = GetInstalled(id);
         if (inst == null) return;
         inst.VersionId = versionId ?? "";
-        try { File.WriteAllText(DataPaths.InstanceFile(id), JsonSerializer.Serialize(inst, JsonOptions)); }
-        catch { /* 非关键 */ }
+        // A failed write is thrown, so an install never reports an instance without its version.
+        File.WriteAllText(DataPaths.InstanceFile(id), JsonSerializer.Serialize(inst, JsonOptions));
     }
 
     /// <summary>兼容清理：旧服务端版曾把 bravelio-client.jar 随整合包分发。服主升级后应随整合包移除；没移除时，stock 客户端也主动删除。</summary>

@@ -183,11 +183,12 @@ public static class SkinService
         }
         else
         {
-            Part(48, 20, 4, 12, 0, 8); Part(alex ? 40 : 48, alex ? 52 : 20, 4, 12, 12, 8); if (alex) { Part(48, 36, 4, 12, 0, 8); Part(56, 52, 4, 12, 12, 8); }
+            // Seen from behind, the right limbs stand on the viewer's right, so the sides swap.
+            Part(52, 20, 4, 12, 12, 8); Part(alex ? 44 : 52, alex ? 52 : 20, 4, 12, 0, 8); if (alex) { Part(52, 36, 4, 12, 12, 8); Part(60, 52, 4, 12, 0, 8); }
             Part(32, 20, 8, 12, 4, 8); if (alex) { Part(32, 36, 8, 12, 4, 8); }
-            Part(8, 20, 4, 12, 4, 20); Part(alex ? 24 : 8, alex ? 52 : 20, 4, 12, 8, 20); if (alex) { Part(8, 36, 4, 12, 4, 20); Part(8, 52, 4, 12, 8, 20); }
-            // The back views take faces 8 pixels to the right of the front ones, for example the
-            // head back at (24,8) against the front at (8,8).
+            Part(12, 20, 4, 12, 8, 20); Part(alex ? 28 : 12, alex ? 52 : 20, 4, 12, 4, 20); if (alex) { Part(12, 36, 4, 12, 8, 20); Part(12, 52, 4, 12, 4, 20); }
+            // The back faces lie 8 pixels right of the front ones for limbs, 12 for the body and
+            // 16 for the head, for example the head back at (24,8) against the front at (8,8).
             Part(24, 8, 8, 8, 4, 0); Part(56, 8, 8, 8, 4, 0);
         }
         return canvas.ToBitmap();
@@ -210,7 +211,8 @@ public static class SkinService
             // is used when the image is wide enough, else it falls back to 0.
             var sx = HasOpaque(capePixels, cape.PixelWidth, 0, 0, 10, 16) ? 0 :
                      cape.PixelWidth >= 20 && HasOpaque(capePixels, cape.PixelWidth, 10, 0, 10, 16) ? 10 : 0;
-            canvas.DrawBlock(capePixels, cape.PixelWidth, sx, 0, 10, 16, 3 * scale, 8 * scale, scale);
+            // The face itself sits one pixel in from the block's corner, inside its edges.
+            canvas.DrawBlock(capePixels, cape.PixelWidth, sx + 1, 1, 10, 16, 3 * scale, 8 * scale, scale);
             return canvas.ToBitmap();
         }
         catch { return back; }

@@ -157,7 +157,8 @@ public partial class HomeView : UserControl
     {
         // The server's structured announcement wins over the configured one. The plain-text
         // status.Announcement is used only when neither is enabled with a non-blank body.
-        var announcement = status.AnnouncementInfo ?? (cfg.Announcement.Enabled ? cfg.Announcement : null);
+        var announcement = status.AnnouncementInfo is { Enabled: true } info && !string.IsNullOrWhiteSpace(info.Body)
+            ? info : cfg.Announcement;
         if (announcement is not null && announcement.Enabled && !string.IsNullOrWhiteSpace(announcement.Body))
         {
             _announcement = announcement;

@@ -67,6 +67,7 @@ public partial class InstallWindow : Window
             if (_closed) return; // await 返回前窗口已关闭时不再操控 UI
             if (versions.Count > 0)
             {
+                var loaderIndex = LoaderCombo.SelectedIndex;
                 VersionCombo.Items.Clear();
                 foreach (var v in versions) VersionCombo.Items.Add(v);
                 // With no preset the same placeholder version is targeted again, so the default
@@ -85,9 +86,9 @@ public partial class InstallWindow : Window
                 // The combo is editable, so Text is set explicitly; otherwise it could show
                 // something other than the target after the items are swapped.
                 VersionCombo.Text = target;
-                // Reapplied because clearing and refilling the version items can disturb the
-                // loader selection made in the constructor.
-                LoaderCombo.SelectedIndex = _presetLoader.Equals("fabric", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
+                // Reapplied from the selection held before the refill, so a loader the user chose
+                // while the list loaded is kept.
+                LoaderCombo.SelectedIndex = loaderIndex;
             }
             else
             {

@@ -167,6 +167,9 @@ public partial class ProfileView : UserControl
         PtBig.Inlines.Clear();
         PtBig.Inlines.Add(new Run("—") { FontSize = 30, FontWeight = FontWeights.SemiBold, Foreground = (Brush)FindResource("Text3") });
         PtBig.Inlines.Add(new Run(" 读取中") { FontSize = 12.5, Foreground = (Brush)FindResource("Text3") });
+        TodayValue.Text = "—";
+        WeekValue.Text = "—";
+        FirstJoinValue.Text = "—";
     }
 
     private void ShowStatsSignedOut()
@@ -310,9 +313,9 @@ public partial class ProfileView : UserControl
         if (set is null)
         {
             ShowSkinHint("皮肤数据暂时无法获取");
-            // Clearing the key lets the next Bind retry the load instead of treating this account
-            // and URL as already shown.
-            _skinKey = "";
+            // Resetting the key to its initial value lets the next Bind retry the load instead of
+            // treating this account and URL as already shown, and a sign-out still resets.
+            _skinKey = "__init__";
             return;
         }
 
@@ -510,6 +513,8 @@ public partial class ProfileView : UserControl
         }
         if (texture is null)
         {
+            CapePreview.Source = null;
+            CapePreviewBox.Visibility = Visibility.Collapsed;
             _capeTexture = null;
             UpdateSkinBack();
             return;

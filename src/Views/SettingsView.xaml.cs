@@ -218,10 +218,18 @@ public partial class SettingsView : UserControl
             {
                 if (item.Tag as string == current) { JavaCombo.SelectedItem = item; matched = true; break; }
             }
+            // A path picked by hand that the scan does not find keeps its own entry, as the
+            // picker adds it, so the next save does not replace it.
+            if (!matched)
+            {
+                var manual = new ComboBoxItem { Content = $"Java {JavaScanner.MajorVersion(current)} · 手动指定", Tag = current };
+                JavaCombo.Items.Insert(JavaCombo.Items.Count - 1, manual);
+                JavaCombo.SelectedItem = manual;
+                matched = true;
+            }
         }
-        // With no saved path or no match, this picks the closest detected runtime. If nothing was
-        // detected, it picks the manual entry, which opens no dialog here because _loadingJava is
-        // set.
+        // With no saved path, this picks the closest detected runtime. If nothing was detected, it
+        // picks the manual entry, which opens no dialog here because _loadingJava is set.
         if (!matched) JavaCombo.SelectedIndex = 0;
         _loadingJava = false;
     }
@@ -230,8 +238,8 @@ public partial class SettingsView : UserControl
     {
         LoadJava();
         RefreshTools();
-        // Subtracts one so the manual-path entry is not counted.
-        UiDialog.Info(Window.GetWindow(this), "扫描本机", $"已扫描到 {Math.Max(0, JavaCombo.Items.Count - 1)} 个 Java 运行时。", "好");
+        // Counts the scan itself (cached since LoadJava), so the manual entries are not counted.
+        UiDialog.Info(Window.GetWindow(this), "扫描本机", $"已扫描到 {JavaScanner.Scan().Count} 个 Java 运行时。", "好");
     }
 
     private void OpenDataFolder_Click(object sender, RoutedEventArgs e)

@@ -94,9 +94,8 @@ public partial class UpdateWindow : Window
                 new Progress<UpdateProgress>(OnProgress), _cts.Token);
 
             // Checked after the download returns so that a cancel arriving late still stops the
-            // install step.
-            if (_cts.IsCancellationRequested)
-                return;
+            // install step and closes the window, as a cancel during the download does.
+            _cts.Token.ThrowIfCancellationRequested();
 
             StageText.Text = "正在覆盖安装…";
             DetailText.Text = "启动器即将退出，替换完成后会自动重新打开。";
