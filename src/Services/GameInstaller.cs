@@ -16,7 +16,7 @@ namespace GarvoLor.Services;
 /// </summary>
 public class GameInstaller
 {
-    private const string Mirrors = "https://bmclapi2.bangbang93.com";
+    private const string BmclApi = "https://bmclapi2.bangbang93.com";
     private const string FabricMeta = "https://meta.fabricmc.net";
 
     /// <summary>
@@ -31,7 +31,7 @@ public class GameInstaller
     {
         var root = await GetJsonAsync(new[]
         {
-            $"{Mirrors}/mc/game/version_manifest_v2.json",
+            $"{BmclApi}/mc/game/version_manifest_v2.json",
             "https://launchermeta.mojang.com/mc/game/version_manifest_v2.json"
         });
         var list = new List<string>();
@@ -189,7 +189,7 @@ public class GameInstaller
             progress.Report(new GameInstallProgress("client", 8, $"下载客户端 {id}.jar…"));
             await DownloadAsync(new[]
             {
-                $"https://bmclapi2.bangbang93.com/version/{id}/client",
+                $"{BmclApi}/version/{id}/client",
                 Url(clientInfo?["url"])
             }, clientJar, ct, (p) =>
             {
@@ -229,7 +229,7 @@ public class GameInstaller
                         progress.Report(new GameInstallProgress("assets", 88, "下载资源索引…"));
                         await DownloadAsync(new[]
                         {
-                            $"https://bmclapi2.bangbang93.com/assets/{assetId}",
+                            $"{BmclApi}/assets/{assetId}",
                             Url(assetIndex["url"])
                         }, indexPath, ct, onProgress: null, expectedSha1: indexSha1, knownSize: indexSize);
                     }
@@ -246,7 +246,7 @@ public class GameInstaller
                 // turning it into 1 in every case.
                 assetFailures = Math.Max(assetFailures, 1);
                 progress.Report(new GameInstallProgress("assets", 99,
-                    $"资源索引下载失败，已跳过资源文件"));
+                    "资源索引下载失败，已跳过资源文件"));
                 try
                 {
                     Directory.CreateDirectory(DataPaths.Logs);
@@ -366,7 +366,7 @@ public class GameInstaller
         using var gate = new SemaphoreSlim(64); // 64 路并发
         var failures = new System.Collections.Concurrent.ConcurrentQueue<string>();
 
-        async Task One((string hash, long size) item)
+        async Task DownloadOneAsync((string hash, long size) item)
         {
             await gate.WaitAsync(ct);
             try
@@ -375,7 +375,7 @@ public class GameInstaller
                 var dest = AssetObjectPath(item.hash);
                 Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
                 var prefix = item.hash[..2];
-                var url1 = $"https://bmclapi2.bangbang93.com/assets/{item.hash}";
+                var url1 = $"{BmclApi}/assets/{item.hash}";
                 var url2 = $"https://resources.download.minecraft.net/{prefix}/{item.hash}";
                 try
                 {
@@ -399,7 +399,7 @@ public class GameInstaller
 
         // ToList forces every task to start now; with a lazy sequence WhenAll would still
         // enumerate it, but the list makes the start point explicit.
-        var tasks = pending.Select(One).ToList();
+        var tasks = pending.Select(DownloadOneAsync).ToList();
         try
         {
             await Task.WhenAll(tasks);
@@ -496,11 +496,11 @@ public class GameInstaller
             }
             catch { }
             // .NET 侧并发下载兜底：资源对象很小、失败代价低，失败只跳过
-            return await DownloadAssetsAsyncFallback(pending, done[0], totalBytes, progress, from, to, ct);
+            return await DownloadAssetsFallbackAsync(pending, done[0], totalBytes, progress, from, to, ct);
         }
         Report(true);
 
-        // 镜像缺文件再用官方地址补下一轮
+        // 官方地址缺的文件再走镜像、官方补下一轮
         var failures = report.Failures.Count;
         if (failures > 0)
         {
@@ -519,7 +519,7 @@ public class GameInstaller
                     Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
                     await DownloadAsync(new[]
                     {
-                        $"https://bmclapi2.bangbang93.com/assets/{item.hash}",
+                        $"{BmclApi}/assets/{item.hash}",
                         $"https://resources.download.minecraft.net/{item.hash[..2]}/{item.hash}"
                     }, dest, ct, onProgress: null, expectedSha1: item.hash, knownSize: item.size);
                     // The retry loop runs one file at a time; failures goes down for each
@@ -551,7 +551,7 @@ public class GameInstaller
     }
 
     /// <summary>.NET 侧并发下载资源（rust 不可用时的兜底）</summary>
-    private async Task<int> DownloadAssetsAsyncFallback(
+    private async Task<int> DownloadAssetsFallbackAsync(
         List<(string hash, long size)> pending,
         long doneBase,
         long totalBytes,
@@ -565,19 +565,19 @@ public class GameInstaller
         long done = doneBase;
         var completed = 0;
 
-        async Task One((string hash, long size) item)
+        async Task DownloadOneAsync((string hash, long size) item)
         {
             await gate.WaitAsync(ct);
             try
             {
                 ct.ThrowIfCancellationRequested();
-                var dest = Path.Combine(DataPaths.Assets, "objects", item.hash[..2], item.hash);
+                var dest = AssetObjectPath(item.hash);
                 Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
                 try
                 {
                     await DownloadAsync(new[]
                     {
-                        $"https://bmclapi2.bangbang93.com/assets/{item.hash}",
+                        $"{BmclApi}/assets/{item.hash}",
                         $"https://resources.download.minecraft.net/{item.hash[..2]}/{item.hash}"
                     }, dest, ct, onProgress: null, expectedSha1: item.hash, knownSize: item.size);
                 }
@@ -599,7 +599,7 @@ public class GameInstaller
             }
         }
 
-        var tasks = pending.Select(One).ToList();
+        var tasks = pending.Select(DownloadOneAsync).ToList();
         try
         {
             await Task.WhenAll(tasks);
@@ -802,7 +802,7 @@ public class GameInstaller
         {
             var json = await GetJsonAsync(new[]
             {
-                $"https://bmclapi2.bangbang93.com/version/{id}/json"
+                $"{BmclApi}/version/{id}/json"
             });
             if (json != null) return json;
         }
@@ -811,7 +811,7 @@ public class GameInstaller
         // 2) 退回 manifest 查表
         var manifest = await GetJsonAsync(new[]
         {
-            "https://bmclapi2.bangbang93.com/mc/game/version_manifest_v2.json",
+            $"{BmclApi}/mc/game/version_manifest_v2.json",
             "https://launchermeta.mojang.com/mc/game/version_manifest_v2.json"
         });
         var versions = manifest?["versions"] as JsonArray;
@@ -820,8 +820,7 @@ public class GameInstaller
             foreach (var v in versions)
             {
                 if (v?["id"]?.ToString() != id) continue;
-                var vUrl = v?["url"]?.ToString();
-                return await GetJsonAsync(new[] { Url(vUrl) });
+                return await GetJsonAsync(new[] { Url(v?["url"]) });
             }
         }
         return null;
@@ -966,7 +965,7 @@ public class GameInstaller
     private static string MirrorMaven(string localPath)
     {
         var rel = localPath.Replace(DataPaths.Libraries, "").TrimStart(Path.DirectorySeparatorChar, '/');
-        return "https://bmclapi2.bangbang93.com/maven/" + rel.Replace('\\', '/');
+        return $"{BmclApi}/maven/" + rel.Replace('\\', '/');
     }
 
     internal static string? SafeLibraryPath(string relative)

@@ -82,7 +82,7 @@ public class GameLauncher
             ["version_type"] = plan.VersionType,
             ["natives_directory"] = versionNatives,
             ["launcher_name"] = "GarvoLor",
-            ["launcher_version"] = "1.4.0",
+            ["launcher_version"] = App.AppVersion,
             ["classpath"] = classPath,
             ["classpath_separator"] = ";",
             ["library_directory"] = DataPaths.Libraries,
@@ -109,7 +109,7 @@ public class GameLauncher
             "-Dfile.encoding=UTF-8",
             $"-Djava.library.path={versionNatives}",
             "-Dminecraft.launcher.brand=GarvoLor",
-            "-Dminecraft.launcher.version=1.4.0"
+            $"-Dminecraft.launcher.version={App.AppVersion}"
         };
 
         // User JVM arguments go before the template arguments and the main class, so templates
@@ -294,8 +294,8 @@ public class GameLauncher
         foreach (string path in plan.ChainPaths)
             plan.ChainTicks.Add(File.GetLastWriteTimeUtc(path).Ticks);
 
-        // 从继承链收集全部库（修加载器只提供少数几条库）
-        var libs = new List<(string storeFile, string full)>();
+        // 从继承链收集全部库（模组加载器只提供少数几条库）
+        var libs = new List<(string name, string full)>();
 
         foreach (JsonNode node in chain)
         {
@@ -364,21 +364,20 @@ public class GameLauncher
     {
         try
         {
-            DateTime a = File.GetLastWriteTimeUtc(Path.Combine(DataPaths.Versions, id, id + ".json"));
-            return a.Ticks;
+            return File.GetLastWriteTimeUtc(Path.Combine(DataPaths.Versions, id, id + ".json")).Ticks;
         }
         catch { return 0; }
     }
 
     private static bool NativesReady(string id, string nativesDir)
     {
-        long a = VersionStamp(id);
+        long stamp = VersionStamp(id);
         if (!Directory.Exists(nativesDir)) return false;
         try
         {
             // The ready marker must match the version json's write time; editing the json
             // invalidates the natives even if the jars are unchanged.
-            if (File.ReadAllText(Path.Combine(nativesDir, ".bravelio-ready")).Trim() != a.ToString())
+            if (File.ReadAllText(Path.Combine(nativesDir, ".bravelio-ready")).Trim() != stamp.ToString())
                 return false;
             // The signature covers each native jar's path, size and write time, so replacing a jar
             // forces re-extraction.
@@ -503,7 +502,7 @@ public class GameLauncher
         });
     }
 
-    private static List<(string storeFile, string full)> CollectNativeJars(List<JsonNode> chain)
+    private static List<(string jar, string subDir)> CollectNativeJars(List<JsonNode> chain)
     {
         var list = new List<(string, string)>();
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -524,25 +523,25 @@ public class GameLauncher
             {
                 if (!GameInstaller.RulesAllow(lib["rules"])) continue;
 
-                string? streamNatives = lib["natives"]?["windows"]?.ToString();
-                if (!string.IsNullOrWhiteSpace(streamNatives))
+                string? nativesClassifier = lib["natives"]?["windows"]?.ToString();
+                if (!string.IsNullOrWhiteSpace(nativesClassifier))
                 {
                     // The Windows classifier name may contain ${arch}, replaced with 64 or 32 from
                     // the process bitness.
-                    streamNatives = streamNatives.Replace("${arch}", Environment.Is64BitProcess ? "64" : "32");
-                    var catJar = lib["downloads"]?["classifiers"]?[streamNatives]?["path"]?.ToString();
-                    if (!string.IsNullOrWhiteSpace(catJar))
+                    nativesClassifier = nativesClassifier.Replace("${arch}", Environment.Is64BitProcess ? "64" : "32");
+                    var classifierPath = lib["downloads"]?["classifiers"]?[nativesClassifier]?["path"]?.ToString();
+                    if (!string.IsNullOrWhiteSpace(classifierPath))
                     {
-                        string? resolved = GameInstaller.SafeLibraryPath(catJar);
+                        string? resolved = GameInstaller.SafeLibraryPath(classifierPath);
                         if (resolved != null && !GameInstaller.IsForeignArchNatives(resolved))
-                            Add(resolved, GameInstaller.NativeSubdir(catJar));
+                            Add(resolved, GameInstaller.NativeSubdir(classifierPath));
                     }
                 }
 
-                var artPath = lib["downloads"]?["artifact"]?["path"]?.ToString();
-                if (!string.IsNullOrWhiteSpace(artPath))
+                var artifactPath = lib["downloads"]?["artifact"]?["path"]?.ToString();
+                if (!string.IsNullOrWhiteSpace(artifactPath))
                 {
-                    string? resolved = GameInstaller.SafeLibraryPath(artPath);
+                    string? resolved = GameInstaller.SafeLibraryPath(artifactPath);
                     // Newer versions ship natives as ordinary artifacts, so those are picked up
                     // too when they are Windows natives.
                     if (resolved != null && GameInstaller.IsWindowsNatives(resolved))
@@ -553,10 +552,10 @@ public class GameLauncher
         return list;
     }
 
-    private static void EnsureNatives(string nativesDir, List<(string storeFile, string full)> jars)
+    private static void EnsureNatives(string nativesDir, List<(string jar, string subDir)> jars)
     {
         Directory.CreateDirectory(nativesDir);
-        string versionStamp = Path.Combine(nativesDir, NativesStampName);
+        string stampPath = Path.Combine(nativesDir, NativesStampName);
         string manifestPath = Path.Combine(nativesDir, NativesManifestName);
 
         // With no native jars an empty manifest is still written, because NativesManifestReady
@@ -564,7 +563,7 @@ public class GameLauncher
         if (jars.Count == 0)
         {
             File.WriteAllLines(manifestPath, Array.Empty<string>(), new UTF8Encoding(false));
-            File.WriteAllText(versionStamp, "none");
+            File.WriteAllText(stampPath, "none");
             return;
         }
 
@@ -573,24 +572,24 @@ public class GameLauncher
         {
             // Extraction is skipped only when the signature matches and every listed file still
             // exists at its recorded size.
-            if (File.Exists(versionStamp)
-                && File.ReadAllText(versionStamp).Trim() == sig
+            if (File.Exists(stampPath)
+                && File.ReadAllText(stampPath).Trim() == sig
                 && NativesManifestReady(nativesDir))
                 return;
         }
         catch { }
 
         var created = new List<string>();
-        foreach (var (storeFile, sub) in jars)
-            created.AddRange(GameInstaller.ExtractNatives(storeFile, nativesDir, sub));
+        foreach (var (jar, subDir) in jars)
+            created.AddRange(GameInstaller.ExtractNatives(jar, nativesDir, subDir));
 
         // The manifest is written before the stamp, so an interrupted run leaves a stale stamp and
         // the next check re-extracts.
         WriteNativesManifest(nativesDir, manifestPath, created);
-        File.WriteAllText(versionStamp, sig);
+        File.WriteAllText(stampPath, sig);
     }
 
-    private static string NativeSignature(List<(string storeFile, string full)> jars)
+    private static string NativeSignature(List<(string jar, string subDir)> jars)
     {
         // The "none" value matches what EnsureNatives writes for an empty jar list, so versions
         // without natives still count as ready.
@@ -598,8 +597,8 @@ public class GameLauncher
         var parts = new StringBuilder();
         // Sorting makes the signature independent of chain and library order, so the same set of
         // jars always hashes the same way.
-        foreach (var (jar, sub) in jars.OrderBy(j => j.storeFile, StringComparer.OrdinalIgnoreCase)
-                                       .ThenBy(j => j.full, StringComparer.OrdinalIgnoreCase))
+        foreach (var (jar, sub) in jars.OrderBy(j => j.jar, StringComparer.OrdinalIgnoreCase)
+                                       .ThenBy(j => j.subDir, StringComparer.OrdinalIgnoreCase))
         {
             var fi = new FileInfo(jar);
             parts.Append(jar).Append('|').Append(fi.Length).Append('|').Append(fi.LastWriteTimeUtc.Ticks)
