@@ -282,7 +282,7 @@ namespace GarvoLor.Services
             }
             // Null means every attempt failed or timed out; otherwise this is the fastest
             // successful attempt.
-            return best == int.MaxValue ? (int?)null : best;
+            return best == int.MaxValue ? null : best;
         }
     }
 }

@@ -398,10 +398,9 @@ public static class LaunchCoordinator
     {
         try
         {
-            var delay = Task.Delay(TimeSpan.FromSeconds(3));
             // Only an exit with a non-zero code within 3 seconds counts as an immediate crash;
             // later exits are not reported here.
-            await Task.WhenAny(process.WaitForExitAsync(), delay);
+            await Task.WhenAny(process.WaitForExitAsync(), Task.Delay(TimeSpan.FromSeconds(3)));
             if (!process.HasExited || process.ExitCode == 0) return;
             var tail = ReadLogTail(8);
             var message = $"游戏进程启动后立即退出（退出码 {process.ExitCode}）";
@@ -502,13 +501,13 @@ public static class LauncherHandshake
         }
     }
 
-    public static string ResolveUrl(GarvoLor.Models.LauncherConfig cfg)
+    public static string ResolveHandshakeUrl(GarvoLor.Models.LauncherConfig cfg)
     {
-        var config = (cfg?.LauncherHandshakeUrl ?? "").Trim();
-        if (config.Length > 0)
+        var configured = (cfg?.LauncherHandshakeUrl ?? "").Trim();
+        if (configured.Length > 0)
         {
-            config = config.TrimEnd('/');
-            return config.EndsWith("/handshake", StringComparison.OrdinalIgnoreCase) ? config : config + "/handshake";
+            configured = configured.TrimEnd('/');
+            return configured.EndsWith("/handshake", StringComparison.OrdinalIgnoreCase) ? configured : configured + "/handshake";
         }
 
         var host = (cfg?.ServerAddress ?? "").Trim();
@@ -539,9 +538,9 @@ public static class LauncherHandshake
         if (configured.Length > 0) return configured.TrimEnd('/');
 
         // Derives the session URL by replacing the trailing "/handshake" with "/session";
-        // ResolveUrl throws for non-loopback hosts, so this path only works with a configured or
+        // ResolveHandshakeUrl throws for non-loopback hosts, so this path only works with a configured or
         // loopback endpoint.
-        var handshake = ResolveUrl(cfg);
+        var handshake = ResolveHandshakeUrl(cfg);
         if (handshake.EndsWith("/handshake", StringComparison.OrdinalIgnoreCase))
             return handshake[..^"/handshake".Length] + "/session";
         throw new InvalidOperationException("服务端没有配置正版校验地址，无法启动");
@@ -551,7 +550,7 @@ public static class LauncherHandshake
     {
         if (auth == null || string.IsNullOrWhiteSpace(auth.McAccessToken)) throw new InvalidOperationException("没有可用的正版登录令牌，请重新登录");
         var sessionUrl = ResolveSessionUrl(cfg);
-        var handshakeUrl = ResolveUrl(cfg);
+        var handshakeUrl = ResolveHandshakeUrl(cfg);
         // Both URLs are checked before any request, so the access token is not sent when either
         // endpoint is plain HTTP on a non-loopback host.
         RequireSecureEndpoint(sessionUrl, "正版校验");
@@ -611,7 +610,7 @@ public static class LauncherHandshake
             var ban = TryParseBan(raw);
             if (ban != null)
                 throw new BanRejectedException(ban, "你已被星海谷服务器封禁");
-            throw new InvalidOperationException($"{stage}被拒绝（HTTP {(int)status}）{(string.IsNullOrWhiteSpace(raw) ? "" : "：" + Trim(raw))}");
+            throw new InvalidOperationException($"{stage}被拒绝（HTTP {(int)status}）{(string.IsNullOrWhiteSpace(raw) ? "" : "：" + Truncate(raw))}");
         }
 
         JsonObject root;
@@ -629,7 +628,7 @@ public static class LauncherHandshake
         return stage == "正版校验" ? token : "";
     }
 
-    private static string Trim(string text) => text.Length <= 120 ? text : text[..120] + "…";
+    private static string Truncate(string text) => text.Length <= 120 ? text : text[..120] + "…";
 
     /// <summary>
     /// 当服务器侧被拒原因是封禁时，尝试解析封禁详情。

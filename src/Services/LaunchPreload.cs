@@ -174,13 +174,13 @@ public static class LaunchPreload
             var cfgTask = RefreshConfigAsync(api);
 
             // 预拉 Java 探测结果：没有可用路径就整体扫描，否则只补主版本号
-            string jp = (settings?.JavaPath ?? "").Trim();
+            string javaPath = (settings?.JavaPath ?? "").Trim();
             try
             {
-                if (jp.Length == 0 || !File.Exists(jp))
+                if (javaPath.Length == 0 || !File.Exists(javaPath))
                     JavaScanner.Warm();
                 else if (settings!.JavaMajor <= 0)
-                    settings.JavaMajor = JavaScanner.MajorVersion(jp);
+                    settings.JavaMajor = JavaScanner.MajorVersion(javaPath);
             }
             catch
             {

@@ -697,10 +697,10 @@ public static class MicrosoftAuthService
                     {
                         throw new AuthException(message);
                     }
-                    long xerrContainer = (long)Num(node["XErr"]);
-                    if (xerrContainer > 0)
+                    long xerr = (long)Num(node["XErr"]);
+                    if (xerr > 0)
                     {
-                        throw new AuthException(XstsMessage(xerrContainer));
+                        throw new AuthException(XstsMessage(xerr));
                     }
                 }
                 throw new AuthException($"认证服务返回 HTTP {(int)resp.StatusCode}，请稍后重试");
