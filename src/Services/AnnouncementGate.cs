@@ -30,14 +30,14 @@ public static class AnnouncementGate
     {
         // The fields are joined with newlines, so a newline inside a field can make two different
         // announcements produce the same key.
-        var parts = string.Join('\n',
+        var joined = string.Join('\n',
             ann?.Title?.Trim() ?? "",
             ann?.Level?.Trim().ToLowerInvariant() ?? "",
             ann?.Body ?? "",
             ann?.LinkText?.Trim() ?? "",
             ann?.LinkUrl?.Trim() ?? "",
             ann?.UpdatedAt?.Trim() ?? "");
-        return Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(parts))).ToLowerInvariant();
+        return Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(joined))).ToLowerInvariant();
     }
 
     public static bool IsConfirmed(string key)

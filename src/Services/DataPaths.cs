@@ -25,12 +25,12 @@ namespace GarvoLor.Services
         /// Initialized before every other field because they all combine from it; static fields
         /// initialize in textual order, so this one must stay first.
         /// </summary>
-        public static readonly string ExeDir = ResolveBase();
+        public static readonly string BaseDir = ResolveBase();
 
         // Vanilla-compatible game root.
-        public static readonly string GameRoot       = Path.Combine(ExeDir, ".minecraft");
+        public static readonly string GameRoot       = Path.Combine(BaseDir, ".minecraft");
         // Everything else owned by the launcher (kept apart from game data).
-        public static readonly string LauncherRoot   = Path.Combine(ExeDir, "GarvoLor");
+        public static readonly string LauncherRoot   = Path.Combine(BaseDir, "GarvoLor");
 
         /// <summary>
         /// Compatibility alias: equals <see cref="GameRoot"/> (the `.minecraft`

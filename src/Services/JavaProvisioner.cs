@@ -8,7 +8,7 @@ namespace GarvoLor.Services;
 
 /// <summary>
 /// 首次启动自动下载 Java 运行环境（无需用户安装）
-/// 来源：Adoptium API（国内优先镜像）→ 解压到 data\jre\jdk-{N}
+/// 来源：Adoptium API（国内优先镜像）→ 解压到 GarvoLor\runtime\jdk-{N}
 /// </summary>
 public static class JavaProvisioner
 {
@@ -25,7 +25,7 @@ public static class JavaProvisioner
         // default.
         if (required <= 0) required = 21;
 
-        // 1) 启动器自带 JRE（data\jre 下任意 java.exe）——最高优先
+        // 1) 启动器自带 JRE（GarvoLor\runtime 下任意 java.exe）——最高优先
         try
         {
             if (Directory.Exists(DataPaths.Jre))
@@ -60,7 +60,7 @@ public static class JavaProvisioner
     public static string? BundledJava(int required) => FindSuitable(required);
 
     /// <summary>
-    /// 确保有可用 Java：找不到就下载 Adoptium JRE 解压进 data\jre
+    /// 确保有可用 Java：找不到就下载 Adoptium JRE 解压进 GarvoLor\runtime
     /// </summary>
     public static async Task<string> EnsureAsync(int required,
         IProgress<(double fraction, string message)>? progress, CancellationToken ct)
@@ -183,7 +183,7 @@ public static class JavaProvisioner
         finally
         {
             // 清理临时目录，避免：
-            // 1) data\jre 留下空壳被下次识别
+            // 1) GarvoLor\runtime 留下空壳被下次识别
             // 2) 下次下载时与旧残留冲突
             try { if (Directory.Exists(temp)) Directory.Delete(temp, true); } catch { }
         }

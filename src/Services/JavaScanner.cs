@@ -245,9 +245,9 @@ public static class JavaScanner
         if (MajorCache.TryGetValue(key, out var cached)) return cached;
 
         // Two levels up from java.exe, e.g. C:\J\jdk\bin\java.exe gives C:\J\jdk.
-        var bin = Path.GetDirectoryName(Path.GetDirectoryName(javaExe));  // .../bin -> JDK 根
-        if (string.IsNullOrWhiteSpace(bin)) return 0;
-        var version = ReadVersion(bin);
+        var javaHome = Path.GetDirectoryName(Path.GetDirectoryName(javaExe));  // .../bin -> JDK 根
+        if (string.IsNullOrWhiteSpace(javaHome)) return 0;
+        var version = ReadVersion(javaHome);
         var major = MajorFromVersion(version);
         // Zero is not cached, so an unreadable version is read again on the next call.
         if (major > 0) MajorCache[key] = major;

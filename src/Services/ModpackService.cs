@@ -11,9 +11,9 @@ using GarvoLor.Models;
 
 namespace GarvoLor.Services;
 
-/// <summary>原生整合包安装管线：下载 → 校验 SHA1 → 安装件 → 装配游戏版本。无任何宿主依赖。</summary>
 public readonly record struct ModpackProgress(InstallStage Stage, double Percent, string Message, long Downloaded, long Total);
 
+/// <summary>原生整合包安装管线：下载 → 校验 SHA1 → 安装件 → 装配游戏版本。无任何宿主依赖。</summary>
 public class ModpackService
 {
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
@@ -76,7 +76,7 @@ public class ModpackService
     /// <summary>完整安装：整合包 + 原版/Fabric 游戏。版本未变时也复验游戏文件——玩家误删游戏后照样能启动。</summary>
     public async Task<InstalledInstance> InstallFullAsync(ModpackInfo pack, IProgress<ModpackProgress> progress, CancellationToken ct)
     {
-        // 多个 12% 子阶段复用同一进度条；底层校验会短暂重传前一阶段 100%，不能把用户看到的进度条拉回去。
+        // 多个子阶段复用同一进度条；底层校验会短暂重传前一阶段 100%，不能把用户看到的进度条拉回去。
         var reportedPercent = 0.0;
         var reportGate = new object();
 
@@ -161,9 +161,9 @@ public class ModpackService
             // 下载交给 ApiClient；中断时删掉 .part 重试一次。
             for (int attempt = 1;; attempt++)
             {
-                // result is set to 1 only by the retryable catch. A successful download leaves the
-                // loop through break.
-                int result = 0;
+                // retry is set only by the retryable catch. A successful download leaves the loop
+                // through break.
+                var retry = false;
                 try
                 {
                     await _api.DownloadFileAsync(pack.DownloadUrl!, partPath,
@@ -182,9 +182,9 @@ public class ModpackService
                 }
                 catch (Exception) when (attempt < 2)
                 {
-                    result = 1;
+                    retry = true;
                 }
-                if (result == 1)
+                if (retry)
                 {
                     TryDelete(partPath);
                     progress.Report(new ModpackProgress(InstallStage.Download, 0, "下载中断，正在重试…", 0, pack.SizeBytes));
@@ -233,11 +233,11 @@ public class ModpackService
                 progress.Report(new ModpackProgress(InstallStage.Verify, 44, "mrpack 清单校验通过…", 0, 0));
                 var result = await MrpackInstaller.InstallAsync(zipPath, stagingDir, pack, _api, progress, ct);
                 // 以 mrpack 清单解析结果为准，覆盖服务端给出的名称、版本与加载器信息。
-                if (!string.IsNullOrWhiteSpace(result.McVersion)) pack.McVersion = result.McVersion!;
-                if (!string.IsNullOrWhiteSpace(result.Loader)) pack.Loader = result.Loader!;
-                if (!string.IsNullOrWhiteSpace(result.LoaderVersion)) pack.LoaderVersion = result.LoaderVersion!;
-                if (!string.IsNullOrWhiteSpace(result.Name)) pack.Name = result.Name!;
-                if (!string.IsNullOrWhiteSpace(result.Version)) pack.Version = result.Version!;
+                if (!string.IsNullOrWhiteSpace(result.McVersion)) pack.McVersion = result.McVersion;
+                if (!string.IsNullOrWhiteSpace(result.Loader)) pack.Loader = result.Loader;
+                if (!string.IsNullOrWhiteSpace(result.LoaderVersion)) pack.LoaderVersion = result.LoaderVersion;
+                if (!string.IsNullOrWhiteSpace(result.Name)) pack.Name = result.Name;
+                if (!string.IsNullOrWhiteSpace(result.Version)) pack.Version = result.Version;
                 inst = new InstalledInstance
                 {
                     Id = instanceId,
@@ -339,9 +339,9 @@ public class ModpackService
         }
         catch (Exception installError)
         {
-            // restoreApplied is set when moving user data back fails. In that case the new
+            // userDataRestoreFailed is set when moving user data back fails. In that case the new
             // directory is kept instead of deleted, so that user data is not lost.
-            var restoreApplied = false;
+            var userDataRestoreFailed = false;
             foreach (var moved in movedUserEntries)
             {
                 try
@@ -349,13 +349,13 @@ public class ModpackService
                     if (Directory.Exists(moved.LivePath)) Directory.Move(moved.LivePath, moved.BackupPath);
                     else if (File.Exists(moved.LivePath)) File.Move(moved.LivePath, moved.BackupPath);
                 }
-                catch { restoreApplied = true; }
+                catch { userDataRestoreFailed = true; }
             }
 
             Exception? deleteError = null;
             Exception? restoreError = null;
             // 出错时删除新实例，把旧实例放回原位。
-            if (newInstanceLive && !restoreApplied && Directory.Exists(instanceDir))
+            if (newInstanceLive && !userDataRestoreFailed && Directory.Exists(instanceDir))
             {
                 try { Directory.Delete(instanceDir, recursive: true); }
                 catch (Exception error) { deleteError = error; }
@@ -371,10 +371,10 @@ public class ModpackService
 
             // An incomplete rollback is reported together with the original error. A clean
             // rollback rethrows the original error unchanged.
-            if (deleteError is not null || restoreError is not null || restoreApplied)
+            if (deleteError is not null || restoreError is not null || userDataRestoreFailed)
             {
                 var errors = new List<Exception> { installError };
-                if (restoreApplied)
+                if (userDataRestoreFailed)
                     errors.Add(new IOException("部分用户数据未能从新实例搬回旧实例，已保留新目录和 backup。"));
                 if (deleteError is not null) errors.Add(deleteError);
                 if (restoreError is not null) errors.Add(restoreError);

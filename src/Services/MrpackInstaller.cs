@@ -159,11 +159,11 @@ internal static class MrpackInstaller
         if (size >= 0 && new FileInfo(path).Length != size)
             return false;
         await using var stream = File.OpenRead(path);
-        var actual1 = Convert.ToHexString(await SHA1.HashDataAsync(stream, ct));
+        var actualSha1 = Convert.ToHexString(await SHA1.HashDataAsync(stream, ct));
         stream.Position = 0;
-        var actual512 = Convert.ToHexString(await SHA512.HashDataAsync(stream, ct));
+        var actualSha512 = Convert.ToHexString(await SHA512.HashDataAsync(stream, ct));
         // The index must carry both hashes; a missing one counts as a mismatch.
-        return string.Equals(actual1, sha1, StringComparison.OrdinalIgnoreCase)
-               && string.Equals(actual512, sha512, StringComparison.OrdinalIgnoreCase);
+        return string.Equals(actualSha1, sha1, StringComparison.OrdinalIgnoreCase)
+               && string.Equals(actualSha512, sha512, StringComparison.OrdinalIgnoreCase);
     }
 }

@@ -1,10 +1,3 @@
-using System.IO.Compression;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text.Json;
-
 namespace GarvoLor.Services;
 
 /// <summary>
