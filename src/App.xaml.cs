@@ -285,8 +285,7 @@ public partial class App : Application
         {
             // Declining the agreement shuts the launcher down; ResumeAfterAgreement runs only
             // after the user accepts.
-            var agreed = AgreementWindow.Ask(window);
-            if (!agreed)
+            if (!AgreementWindow.Ask(window))
             {
                 Shutdown();
                 return;

@@ -34,7 +34,7 @@ public partial class MainWindow : Window
     private ServerStatus _status = new();
     private bool _loaded;
     private bool _agreed;
-    private bool _wentOn;
+    private bool _startupContinued;
 
     public MainWindow()
     {
@@ -66,7 +66,7 @@ public partial class MainWindow : Window
         _agreed = true;
         // AgreementWindow saved its own copy; the old object would write AgreementAccepted=false back.
         Reload();
-        GoOn();
+        ContinueStartup();
     }
 
     public void CaptureShots(string dir)
@@ -105,7 +105,7 @@ public partial class MainWindow : Window
         // _settings may have been reloaded by ResumeAfterAgreement during the awaits.
         BindAll();
         _loaded = true;
-        GoOn();
+        ContinueStartup();
     }
 
     private async Task<LauncherConfig> LoadConfigAsync()
@@ -147,13 +147,13 @@ public partial class MainWindow : Window
     }
 
     /// <summary>The start-up steps that wait for both the first bind and the agreement.</summary>
-    private void GoOn()
+    private void ContinueStartup()
     {
-        if (!_loaded || !_agreed || _wentOn)
+        if (!_loaded || !_agreed || _startupContinued)
         {
             return;
         }
-        _wentOn = true;
+        _startupContinued = true;
         LaunchPreload.Warmup(_api, _settings);
         if (IsAutomationMode())
         {

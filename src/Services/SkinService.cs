@@ -164,29 +164,29 @@ public static class SkinService
 
     private static BitmapSource RenderBody(BitmapSource skin, bool front)
     {
-        // scale is passed as the source row width. A 64x64 skin counts as the newer layout with
-        // separate left limbs and overlay layers.
-        var pixels = ReadPixels(skin); var scale = skin.PixelWidth; var alex = skin.PixelWidth >= 64 && skin.PixelHeight >= 64;
+        // sourceWidth is the skin's row width, which DrawBlock needs. A 64x64 skin counts as the
+        // newer layout with separate left limbs and overlay layers.
+        var pixels = ReadPixels(skin); var sourceWidth = skin.PixelWidth; var newLayout = skin.PixelWidth >= 64 && skin.PixelHeight >= 64;
         var canvas = new PixelCanvas(64, 128);
         // Part coordinates are in skin pixels. The destination is multiplied by 4, so a 4x12 arm
         // becomes 16x48 on the 64x128 canvas.
-        void Part(int sx, int sy, int sw, int sh, int dx, int dy) => canvas.DrawBlock(pixels, scale, sx, sy, sw, sh, dx * 4, dy * 4, 4);
+        void Part(int sx, int sy, int sw, int sh, int dx, int dy) => canvas.DrawBlock(pixels, sourceWidth, sx, sy, sw, sh, dx * 4, dy * 4, 4);
         if (front)
         {
             // On a 64x32 skin the right arm is reused for the left. On 64x64 the left arm comes
             // from row 52, with overlays drawn afterwards.
-            Part(44, 20, 4, 12, 0, 8); Part(alex ? 36 : 44, alex ? 52 : 20, 4, 12, 12, 8); if (alex) { Part(44, 36, 4, 12, 0, 8); Part(52, 52, 4, 12, 12, 8); }
-            Part(20, 20, 8, 12, 4, 8); if (alex) { Part(20, 36, 8, 12, 4, 8); }
-            Part(4, 20, 4, 12, 4, 20); Part(alex ? 20 : 4, alex ? 52 : 20, 4, 12, 8, 20); if (alex) { Part(4, 36, 4, 12, 4, 20); Part(4, 52, 4, 12, 8, 20); }
+            Part(44, 20, 4, 12, 0, 8); Part(newLayout ? 36 : 44, newLayout ? 52 : 20, 4, 12, 12, 8); if (newLayout) { Part(44, 36, 4, 12, 0, 8); Part(52, 52, 4, 12, 12, 8); }
+            Part(20, 20, 8, 12, 4, 8); if (newLayout) { Part(20, 36, 8, 12, 4, 8); }
+            Part(4, 20, 4, 12, 4, 20); Part(newLayout ? 20 : 4, newLayout ? 52 : 20, 4, 12, 8, 20); if (newLayout) { Part(4, 36, 4, 12, 4, 20); Part(4, 52, 4, 12, 8, 20); }
             // The head is drawn last, so it sits above the arm and body overlays.
             Part(8, 8, 8, 8, 4, 0); Part(40, 8, 8, 8, 4, 0);
         }
         else
         {
             // Seen from behind, the right limbs stand on the viewer's right, so the sides swap.
-            Part(52, 20, 4, 12, 12, 8); Part(alex ? 44 : 52, alex ? 52 : 20, 4, 12, 0, 8); if (alex) { Part(52, 36, 4, 12, 12, 8); Part(60, 52, 4, 12, 0, 8); }
-            Part(32, 20, 8, 12, 4, 8); if (alex) { Part(32, 36, 8, 12, 4, 8); }
-            Part(12, 20, 4, 12, 8, 20); Part(alex ? 28 : 12, alex ? 52 : 20, 4, 12, 4, 20); if (alex) { Part(12, 36, 4, 12, 8, 20); Part(12, 52, 4, 12, 4, 20); }
+            Part(52, 20, 4, 12, 12, 8); Part(newLayout ? 44 : 52, newLayout ? 52 : 20, 4, 12, 0, 8); if (newLayout) { Part(52, 36, 4, 12, 12, 8); Part(60, 52, 4, 12, 0, 8); }
+            Part(32, 20, 8, 12, 4, 8); if (newLayout) { Part(32, 36, 8, 12, 4, 8); }
+            Part(12, 20, 4, 12, 8, 20); Part(newLayout ? 28 : 12, newLayout ? 52 : 20, 4, 12, 4, 20); if (newLayout) { Part(12, 36, 4, 12, 8, 20); Part(12, 52, 4, 12, 4, 20); }
             // The back faces lie 8 pixels right of the front ones for limbs, 12 for the body and
             // 16 for the head, for example the head back at (24,8) against the front at (8,8).
             Part(24, 8, 8, 8, 4, 0); Part(56, 8, 8, 8, 4, 0);
@@ -229,11 +229,11 @@ public static class SkinService
         return false;
     }
 
-    private static byte[] ReadPixels(BitmapSource skin)
+    private static byte[] ReadPixels(BitmapSource bitmap)
     {
         // Converting to Bgra32 fixes the layout to 4 bytes per pixel with alpha at offset 3, which
         // the index math relies on.
-        var bgra = new FormatConvertedBitmap(skin, PixelFormats.Bgra32, null, 0); bgra.Freeze();
+        var bgra = new FormatConvertedBitmap(bitmap, PixelFormats.Bgra32, null, 0); bgra.Freeze();
         var data = new byte[bgra.PixelWidth * bgra.PixelHeight * 4];
         bgra.CopyPixels(new System.Windows.Int32Rect(0, 0, bgra.PixelWidth, bgra.PixelHeight), data, bgra.PixelWidth * 4, 0);
         return data;

@@ -168,7 +168,7 @@ public partial class ChangelogView : UserControl
         {
             "add" => ("新增", "TagGreenBg", "TagGreenFg"),
             "fix" => ("修复", "TagOrangeBg", "TagOrangeFg"),
-            _ => ("调整", "ChipBg2", "Text2"),
+            _ => ("调整", "ChipBg", "Text2"),
         };
         // The fixed width keeps every entry's text starting at the same column. The two-character
         // labels are sized to fit in it.
