@@ -55,8 +55,7 @@ public partial class HomeView : UserControl
         // on its own.
         StatMax.Text = status.Online && status.PlayersMax > 0 ? "/ " + status.PlayersMax : "";
 
-        var seconds = status.PlaytimeTotalSeconds;
-        var pt = FormatShort(seconds);
+        var pt = FormatShort(status.PlaytimeTotalSeconds);
         StatPlaytime.Visibility = pt is not null ? Visibility.Visible : Visibility.Collapsed;
         StatPlaytimePh.Visibility = pt is not null ? Visibility.Collapsed : Visibility.Visible;
         if (pt is not null) StatPlaytime.Text = pt;
@@ -87,13 +86,13 @@ public partial class HomeView : UserControl
     private void BuildWorlds(ServerStatus status)
     {
         WorldRows.Children.Clear();
-        var env = status.Worlds is { Count: > 0 } ? status.Worlds : null;
+        var worlds = status.Worlds is { Count: > 0 } ? status.Worlds : null;
 
         // Sample data is used only when the server sent no worlds and BRAVELIO_MOCK is exactly
         // "1". Otherwise the three placeholder rows below are shown with every field as "—".
-        if (env is null && Environment.GetEnvironmentVariable("BRAVELIO_MOCK") == "1")
+        if (worlds is null && Environment.GetEnvironmentVariable("BRAVELIO_MOCK") == "1")
         {
-            env = new List<WorldStatus>
+            worlds = new List<WorldStatus>
             {
                 new() { Name = "world",          Environment = "主世界", Players = 3, Day = 1284, Time = "18:40", Weather = "晴", Difficulty = "普通" },
                 new() { Name = "world_nether",   Environment = "下界",   Players = 1, Day = 1284, Time = "18:40", Weather = "—", Difficulty = "普通" },
@@ -101,29 +100,29 @@ public partial class HomeView : UserControl
             };
         }
 
-        env ??= new List<WorldStatus>
+        worlds ??= new List<WorldStatus>
         {
             new() { Name = "world",         Environment = "主世界" },
             new() { Name = "world_nether",  Environment = "下界" },
             new() { Name = "world_the_end", Environment = "末地" },
         };
 
-        for (var i = 0; i < env.Count; i++)
+        for (var i = 0; i < worlds.Count; i++)
         {
-            var e = env[i];
+            var world = worlds[i];
             var row = new Grid { Height = 36 };
             foreach (var w in WorldColumnWeights)
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(w, GridUnitType.Star) });
-            string[] cells = { e.Name,
-                string.IsNullOrWhiteSpace(e.Environment) ? "—" : e.Environment,
-                e.Players?.ToString() ?? "—",
-                e.Day?.ToString() ?? "—",
-                string.IsNullOrWhiteSpace(e.Time) ? "—" : e.Time,
-                string.IsNullOrWhiteSpace(e.Weather) ? "—" : e.Weather,
-                string.IsNullOrWhiteSpace(e.Difficulty) ? "—" : e.Difficulty };
-            // The 7 here is the length of both cells and WorldColumnWeights. Adding a column means
-            // changing all three places, and the XAML header too.
-            for (var j = 0; j < 7; j++)
+            string[] cells = { world.Name,
+                string.IsNullOrWhiteSpace(world.Environment) ? "—" : world.Environment,
+                world.Players?.ToString() ?? "—",
+                world.Day?.ToString() ?? "—",
+                string.IsNullOrWhiteSpace(world.Time) ? "—" : world.Time,
+                string.IsNullOrWhiteSpace(world.Weather) ? "—" : world.Weather,
+                string.IsNullOrWhiteSpace(world.Difficulty) ? "—" : world.Difficulty };
+            // cells and WorldColumnWeights have the same length. Adding a column means changing
+            // both, and the XAML header too.
+            for (var j = 0; j < WorldColumnWeights.Length; j++)
             {
                 var cell = new TextBlock
                 {
@@ -133,12 +132,12 @@ public partial class HomeView : UserControl
                     Foreground = (Brush)FindResource(j == 0 ? "Text"
                         : cells[j] == "—" ? "Text3" : "Text2"),
                 };
-                if (j == 6) cell.Margin = new Thickness(0, 0, 2, 0);
+                if (j == WorldColumnWeights.Length - 1) cell.Margin = new Thickness(0, 0, 2, 0);
                 Grid.SetColumn(cell, j);
                 row.Children.Add(cell);
             }
             // The separator is skipped on the last row, so no line sits under the table's end.
-            if (i < env.Count - 1)
+            if (i < worlds.Count - 1)
             {
                 // 行间分割线
                 var sep = new Border
@@ -146,7 +145,7 @@ public partial class HomeView : UserControl
                     BorderBrush = (Brush)FindResource("Hairline"), BorderThickness = new Thickness(0, 0, 0, 1),
                     VerticalAlignment = VerticalAlignment.Bottom,
                 };
-                Grid.SetColumnSpan(sep, 7);
+                Grid.SetColumnSpan(sep, WorldColumnWeights.Length);
                 row.Children.Add(sep);
             }
             WorldRows.Children.Add(row);

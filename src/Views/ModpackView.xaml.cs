@@ -164,7 +164,7 @@ public partial class ModpackView : UserControl
             });
         }
 
-        RefreshButton(installButton, installed, sameVersion, ready);
+        RefreshInstallButton(installButton, installed, sameVersion, ready);
         RefreshUseButton(useButton, pack, installed, ready);
 
         installButton.Click += async (_, _) => await InstallAsync(pack, installButton, progress, progressMsg);
@@ -180,7 +180,7 @@ public partial class ModpackView : UserControl
         return border;
     }
 
-    private void RefreshButton(Button button, InstalledInstance? installed, bool sameVersion, bool ready)
+    private void RefreshInstallButton(Button button, InstalledInstance? installed, bool sameVersion, bool ready)
     {
         if (installed == null)
         {
@@ -268,7 +268,7 @@ public partial class ModpackView : UserControl
             msg.Text = "整合包与游戏版本已就绪";
             var installed = _service.GetInstalled(pack.Id);
             var ready = _service.IsReady(pack.Id);
-            RefreshButton(button, installed, installed != null && VersionCompare.Equivalent(installed.Version, pack.Version), ready);
+            RefreshInstallButton(button, installed, installed != null && VersionCompare.Equivalent(installed.Version, pack.Version), ready);
             button.IsEnabled = true;
             NotifyCenter.Show("整合包 " + pack.Name + " 已安装并装配完成，可以点「使用此包」");
         }
@@ -362,7 +362,7 @@ public partial class ModpackView : UserControl
         }
         finally
         {
-            // Reached with _busy still true only when something before line 350 threw, for example
+            // Reached with _busy still true only when something before the `_busy = false` above threw, for example
             // a dialog or a control update; this restores the page so later installs are not
             // blocked forever.
             if (_busy)

@@ -164,9 +164,9 @@ public partial class ProfileView : UserControl
 
     private void ShowStatsLoading()
     {
-        PtBig.Inlines.Clear();
-        PtBig.Inlines.Add(new Run("—") { FontSize = 30, FontWeight = FontWeights.SemiBold, Foreground = (Brush)FindResource("Text3") });
-        PtBig.Inlines.Add(new Run(" 读取中") { FontSize = 12.5, Foreground = (Brush)FindResource("Text3") });
+        PlaytimeValue.Inlines.Clear();
+        PlaytimeValue.Inlines.Add(new Run("—") { FontSize = 30, FontWeight = FontWeights.SemiBold, Foreground = (Brush)FindResource("Text3") });
+        PlaytimeValue.Inlines.Add(new Run(" 读取中") { FontSize = 12.5, Foreground = (Brush)FindResource("Text3") });
         TodayValue.Text = "—";
         WeekValue.Text = "—";
         FirstJoinValue.Text = "—";
@@ -174,9 +174,9 @@ public partial class ProfileView : UserControl
 
     private void ShowStatsSignedOut()
     {
-        PtBig.Inlines.Clear();
-        PtBig.Inlines.Add(new Run("—") { FontSize = 30, FontWeight = FontWeights.SemiBold, Foreground = (Brush)FindResource("Text3") });
-        PtBig.Inlines.Add(new Run(" 未登录") { FontSize = 12.5, Foreground = (Brush)FindResource("Text3") });
+        PlaytimeValue.Inlines.Clear();
+        PlaytimeValue.Inlines.Add(new Run("—") { FontSize = 30, FontWeight = FontWeights.SemiBold, Foreground = (Brush)FindResource("Text3") });
+        PlaytimeValue.Inlines.Add(new Run(" 未登录") { FontSize = 12.5, Foreground = (Brush)FindResource("Text3") });
         TodayValue.Text = "—";
         WeekValue.Text = "—";
         FirstJoinValue.Text = "—";
@@ -184,9 +184,9 @@ public partial class ProfileView : UserControl
 
     private void ShowStatsNoData()
     {
-        PtBig.Inlines.Clear();
-        PtBig.Inlines.Add(new Run("—") { FontSize = 30, FontWeight = FontWeights.SemiBold, Foreground = (Brush)FindResource("Text3") });
-        PtBig.Inlines.Add(new Run(" 暂无数据") { FontSize = 12.5, Foreground = (Brush)FindResource("Text3") });
+        PlaytimeValue.Inlines.Clear();
+        PlaytimeValue.Inlines.Add(new Run("—") { FontSize = 30, FontWeight = FontWeights.SemiBold, Foreground = (Brush)FindResource("Text3") });
+        PlaytimeValue.Inlines.Add(new Run(" 暂无数据") { FontSize = 12.5, Foreground = (Brush)FindResource("Text3") });
         TodayValue.Text = "暂无";
         WeekValue.Text = "暂无";
         FirstJoinValue.Text = "暂无";
@@ -234,7 +234,7 @@ public partial class ProfileView : UserControl
         }
 
         var seconds = stats.PlaytimeSeconds;
-        PtBig.Inlines.Clear();
+        PlaytimeValue.Inlines.Clear();
         // Whole hours and leftover minutes; for example 5430 seconds gives 1 hour and 30 minutes.
         // Leftover seconds are dropped.
         var hours = seconds / 3600;
@@ -242,11 +242,11 @@ public partial class ProfileView : UserControl
         // Under an hour only the minutes appear, so 0 to 59 seconds shows "0 分钟".
         if (hours > 0)
         {
-            PtBig.Inlines.Add(new Run(hours.ToString()) { FontSize = 30, FontWeight = FontWeights.SemiBold });
-            PtBig.Inlines.Add(new Run(" 小时 ") { FontSize = 12.5, Foreground = (Brush)FindResource("Text3") });
+            PlaytimeValue.Inlines.Add(new Run(hours.ToString()) { FontSize = 30, FontWeight = FontWeights.SemiBold });
+            PlaytimeValue.Inlines.Add(new Run(" 小时 ") { FontSize = 12.5, Foreground = (Brush)FindResource("Text3") });
         }
-        PtBig.Inlines.Add(new Run(min.ToString()) { FontSize = 30, FontWeight = FontWeights.SemiBold });
-        PtBig.Inlines.Add(new Run(" 分钟") { FontSize = 12.5, Foreground = (Brush)FindResource("Text3") });
+        PlaytimeValue.Inlines.Add(new Run(min.ToString()) { FontSize = 30, FontWeight = FontWeights.SemiBold });
+        PlaytimeValue.Inlines.Add(new Run(" 分钟") { FontSize = 12.5, Foreground = (Brush)FindResource("Text3") });
         TodayValue.Text = ShortDuration(stats.TodaySeconds);
         WeekValue.Text = ShortDuration(stats.WeekSeconds);
         FirstJoinValue.Text = stats.FirstPlayed?.ToString("yyyy-MM-dd") ?? "暂无";

@@ -95,7 +95,7 @@ public partial class SettingsView : UserControl
         RustCoreToggle.ToolTip = RustCore.Available
             ? $"用 Rust 核心并发下载资源（bravelio-core {RustCore.Version}）"
             : "bravelio_core.dll 未加载，仅可使用内置下载器";
-        ThemeToggle.IsChecked = ThemeManager.Normalize(_settings.Theme) == "dark";
+        ThemeToggle.IsChecked = ThemeManager.Normalize(_settings.Theme) == ThemeManager.Dark;
         GameDirText.Text = DataPaths.GameRoot;
         LauncherDirText.Text = DataPaths.LauncherRoot;
         LogDirText.Text = DataPaths.Logs;
@@ -199,11 +199,8 @@ public partial class SettingsView : UserControl
         // Sorts runtimes by distance from the required major version, and breaks ties with the
         // newer one first. With 21 required, the order of 17, 20, 21 and 22 becomes 21, 22, 20,
         // 17.
-        foreach (var rt in JavaScanner.Scan().OrderBy(rt =>
-        {
-            int d = Math.Abs(JavaScanner.MajorFromVersion(rt.Version) - required);
-            return d;
-        }).ThenByDescending(rt => JavaScanner.MajorFromVersion(rt.Version)).ToList())
+        foreach (var rt in JavaScanner.Scan().OrderBy(rt => Math.Abs(JavaScanner.MajorFromVersion(rt.Version) - required))
+            .ThenByDescending(rt => JavaScanner.MajorFromVersion(rt.Version)).ToList())
         {
             var label = string.IsNullOrWhiteSpace(rt.Version) ? rt.Path : $"Java {rt.Version} · 自动检测";
             var item = new ComboBoxItem { Content = label, Tag = Path.Combine(rt.Path, "bin", "java.exe") };
@@ -419,7 +416,7 @@ public partial class SettingsView : UserControl
     private void ThemeToggle_Changed(object sender, RoutedEventArgs e)
     {
         if (_settings == null || _binding) return;
-        var theme = ThemeToggle.IsChecked == true ? "dark" : "light";
+        var theme = ThemeToggle.IsChecked == true ? ThemeManager.Dark : ThemeManager.Light;
         // Returns early when the theme is unchanged, so no restart prompt appears.
         if (ThemeManager.Normalize(_settings.Theme) == theme) return;
         _settings.Theme = theme;
@@ -525,7 +522,7 @@ public partial class SettingsView : UserControl
         _settings.ReduceMotion = MotionToggle.IsChecked == true;
         _settings.AlwaysOnTop = TopmostToggle.IsChecked == true;
         _settings.UseRustCore = RustCoreToggle.IsChecked == true;
-        _settings.Theme = ThemeToggle.IsChecked == true ? "dark" : "light";
+        _settings.Theme = ThemeToggle.IsChecked == true ? ThemeManager.Dark : ThemeManager.Light;
         // Save reports failure through its return value. The user sees a notice but the in-memory
         // settings keep the new values.
         if (!SettingsStore.Save(_settings))
