@@ -7,10 +7,9 @@ namespace GarvoLor.Views;
 public partial class AboutView : UserControl
 {
     /// <summary>
-    /// This is the only version compared against the server's minimum and latest versions, so it
-    /// must be raised with every release or the update check will keep offering the same build.
+    /// The running launcher's version, compared against the server's minimum and latest versions.
     /// </summary>
-    private const string CurrentVersion = "1.4.0";
+    private const string CurrentVersion = App.AppVersion;
 
     private readonly ApiClient _api = new(ApiClient.DefaultBaseUrl);
     private LauncherConfig _config = new();
@@ -20,19 +19,19 @@ public partial class AboutView : UserControl
         InitializeComponent();
     }
 
-    private static List<Comp> BuildComponents(LauncherConfig cfg)
+    private static List<ComponentRow> BuildComponents(LauncherConfig cfg)
     {
         // The changelog row reads "server supplied · local fallback" only when the config carries
         // at least one changelog entry. A null config or an empty list shows the local fallback
         // alone.
-        var docsExt = cfg?.Changelog is { Count: > 0 } ? "服务端下发 · 本地兜底" : "本地兜底";
-        return new List<Comp>
+        var changelogSource = cfg?.Changelog is { Count: > 0 } ? "服务端下发 · 本地兜底" : "本地兜底";
+        return new List<ComponentRow>
         {
             new(".NET 10 / WPF 运行时", "Microsoft"),
             new("JSON 解析", "System.Text.Json"),
             new("版本清单与下载", "launchermeta.mojang.com · BMCLAPI 镜像"),
             new("Fabric 装配", "meta.fabricmc.net"),
-            new("更新日志", docsExt),
+            new("更新日志", changelogSource),
             new("文档中心", "docs.play-server.example"),
         };
     }
@@ -143,5 +142,5 @@ public partial class AboutView : UserControl
         }
     }
 
-    private record Comp(string Name, string Value);
+    private record ComponentRow(string Name, string Value);
 }

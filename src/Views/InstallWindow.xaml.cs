@@ -6,7 +6,7 @@ using GarvoLor.Services;
 namespace GarvoLor.Views;
 
 /// <summary>
-/// 安装向导：呼出即内置下载，选版本+载加器后一起拉下来，完事直接启动。
+/// 安装向导：呼出即内置下载，选版本+加载器后一起拉下来，完事直接启动。
 /// 它把 GameInstaller 和 UI 分离——业务在服务里，这里只管交互反馈。
 /// </summary>
 public partial class InstallWindow : Window
@@ -47,7 +47,7 @@ public partial class InstallWindow : Window
         VersionCombo.Items.Add(string.IsNullOrWhiteSpace(mc) ? "26.3" : mc);
         // The placeholder keeps the combo usable if the online list never arrives.
         VersionCombo.SelectedIndex = 0;
-        // 载加器的所选项：fabric 选 Fabric、否则选原版
+        // 加载器的所选项：fabric 选 Fabric、否则选原版
         LoaderCombo.SelectedIndex = loader.Equals("fabric", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
         UiMotion.DialogIn(this, 0.97);
         Loaded += OnLoaded;
@@ -111,8 +111,8 @@ public partial class InstallWindow : Window
         // SelectionChanged fires during InitializeComponent, before LoaderHint exists, when the
         // XAML loader combo is first populated.
         if (LoaderHint is null) return;
-        var fab = (LoaderCombo.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag as string == "fabric";
-        LoaderHint.Text = fab
+        var isFabric = (LoaderCombo.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag as string == "fabric";
+        LoaderHint.Text = isFabric
             ? "将自动解析该版本可用的最新 Fabric 加载器"
             : "原版不做任何修改；青岚整合包地址由 api.modpack.example 下发";
     }
@@ -148,31 +148,30 @@ public partial class InstallWindow : Window
         try
         {
             // Fabric 时先备齐加载器版本号；与预设一致时直接复用，省掉一次 meta 请求
-            var lv = "";
+            var loaderVersion = "";
             if (loader == "fabric")
             {
                 // The preset loader version is reused only when both the game version and loader
                 // match the preset, since a loader version is tied to one game version.
                 var samePreset = string.Equals(mc, _presetMc, StringComparison.OrdinalIgnoreCase)
                              && string.Equals(loader, _presetLoader, StringComparison.OrdinalIgnoreCase);
-                lv = samePreset ? _presetLoaderVersion : "";
-                if (string.IsNullOrWhiteSpace(lv))
+                loaderVersion = samePreset ? _presetLoaderVersion : "";
+                if (string.IsNullOrWhiteSpace(loaderVersion))
                 {
                     StageText.Text = "解析 Fabric 加载器…";
-                    lv = await _installer.GetLatestFabricLoaderAsync(mc);
+                    loaderVersion = await _installer.GetLatestFabricLoaderAsync(mc);
                 }
                 // Thrown here so an empty loader version lands in the generic failure path and
                 // enables retry.
-                if (string.IsNullOrWhiteSpace(lv)) throw new InvalidOperationException(mc + " 暂无可用的 Fabric 加载器");
+                if (string.IsNullOrWhiteSpace(loaderVersion)) throw new InvalidOperationException(mc + " 暂无可用的 Fabric 加载器");
             }
 
-            LoaderVersion = lv;
+            LoaderVersion = loaderVersion;
             var progress = new Progress<GameInstallProgress>(ReportProgress);
             // Progress was created on the UI thread, so ReportProgress runs there and may set
             // controls directly.
-            string installed = await _installer.EnsureVersionAsync(mc, loader, lv, progress, _cts!.Token);
+            string installed = await _installer.EnsureVersionAsync(mc, loader, loaderVersion, progress, _cts!.Token);
             InstalledVersion = installed;
-            LoaderVersion = lv;
             if (_closed) return; // 安装过程中窗口已关闭，不再改 UI
 
             Bar.Value = 100;

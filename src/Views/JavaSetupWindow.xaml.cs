@@ -74,8 +74,8 @@ public partial class JavaSetupWindow : Window
             // Closing cancels the token again harmlessly.
             _running = false;
             StatusText.Text = "准备失败：" + ex.Message;
-            CancelBtn.Content = "关闭";
-            CancelBtn.IsEnabled = true;
+            CancelButton.Content = "关闭";
+            CancelButton.IsEnabled = true;
         }
     }
 

@@ -7,7 +7,7 @@ using GarvoLor.Services;
 namespace GarvoLor.Views;
 
 /// <summary>
-/// Custom frameless update dialog (unified UI). force=true: mandatory — cannot dismiss
+/// Custom frameless update dialog. force=true: mandatory — cannot dismiss
 /// and cancelling closes the launcher.
 /// </summary>
 public partial class UpdateWindow : Window
@@ -56,7 +56,7 @@ public partial class UpdateWindow : Window
             if (_force && !_forceExit)
             {
                 // the X button (which bypasses the disabled Cancel) still cannot dismiss:
-                // cancelling triggers exit so Window_Closed flushes & closes cleanly
+                // cancelling shuts the application down instead
                 e.Cancel = true;
                 _forceExit = true;
                 Dispatcher.BeginInvoke(new Action(() => Application.Current.Shutdown()));
