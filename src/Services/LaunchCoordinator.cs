@@ -538,8 +538,8 @@ public static class LauncherHandshake
         if (configured.Length > 0) return configured.TrimEnd('/');
 
         // Derives the session URL by replacing the trailing "/handshake" with "/session";
-        // ResolveHandshakeUrl throws for non-loopback hosts, so this path only works with a configured or
-        // loopback endpoint.
+        // ResolveHandshakeUrl throws for non-loopback hosts, so this path only works with a
+        // configured or loopback endpoint.
         var handshake = ResolveHandshakeUrl(cfg);
         if (handshake.EndsWith("/handshake", StringComparison.OrdinalIgnoreCase))
             return handshake[..^"/handshake".Length] + "/session";
