@@ -362,9 +362,9 @@ public partial class ModpackView : UserControl
         }
         finally
         {
-            // Reached with _busy still true only when something before the `_busy = false` above threw, for example
-            // a dialog or a control update; this restores the page so later installs are not
-            // blocked forever.
+            // Reached with _busy still true only when something before the `_busy = false` above
+            // threw, for example a dialog or a control update; this restores the page so later
+            // installs are not blocked forever.
             if (_busy)
             {
                 _busy = false;
